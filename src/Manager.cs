@@ -1,0 +1,7 @@
+using BepInEx.Configuration;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+
+namespace Exuvia
+{
+}
