@@ -187,6 +187,43 @@ namespace Exuvia
             return Decode(file, head, dst, head != null ? head.Width * 4L : 0L, dstLen);
         }
 
+        // Распаковать в RGBA8: строка y пишется с dst + y*stride (отрицательный шаг — снизу вверх).
+        // null — готово, иначе причина.
+        internal static unsafe string Decode(byte[] file, PngHead head, byte* dst, long stride, long dstLen)
+        {
+            if (head == null) return "нет заголовка";
+            if (head.Problem != null) return head.Problem;
+            if (!head.Supported) return "такой PNG не читается (бит " + head.BitDepth + ", тип " + head.ColorType + ", чересстрочный " + head.Interlace + ")";
+            int w = head.Width, h = head.Height, bpp = head.ColorType == 6 ? 4 : 3, n = w * bpp;
+            long rowOut = 4L * w;
+            if ((h - 1) * Math.Abs(stride) + rowOut > dstLen) return "картинка не помещается";
+            // One filtered row with its filter byte, then the current and the previous unfiltered rows.
+            byte[] buf = inflateBuf;
+            if (buf == null || buf.Length < 3 * n + 1) inflateBuf = buf = new byte[3 * n + 1];
+            try
+            {
+                var idat = new IdatStream(file, head);
+                // The two zlib header bytes are skipped: DeflateStream reads raw deflate.
+                if (idat.ReadByte() < 0 || idat.ReadByte() < 0) return "нет данных картинки";
+                using (var z = new DeflateStream(idat, CompressionMode.Decompress))
+                fixed (byte* b = buf)
+                {
+                    byte* cur = b + n + 1, prev = cur + n;
+                    for (int y = 0; y < h; y++)
+                    {
+                        if (!ReadFull(z, buf, n + 1)) return "данные картинки обрезаны";
+                        if (!Unfilter(b[0], b + 1, cur, y == 0 ? null : prev, n, bpp)) return "неизвестный фильтр строки";
+                        byte* o = dst + y * stride;
+                        if (bpp == 4) Buffer.MemoryCopy(cur, o, rowOut, rowOut);
+                        else for (int x = 0; x < w; x++) { o[4 * x] = cur[3 * x]; o[4 * x + 1] = cur[3 * x + 1]; o[4 * x + 2] = cur[3 * x + 2]; o[4 * x + 3] = 255; }
+                        byte* t = cur; cur = prev; prev = t;
+                    }
+                }
+            }
+            catch (InvalidDataException) { return "испорчены сжатые данные"; }
+            return null;
+        }
+
         // Снять фильтр одной строки (None, Sub, Up, Average, Paeth). false — неизвестный фильтр.
         private static unsafe bool Unfilter(int filter, byte* src, byte* o, byte* p, int n, int bpp)
         {
