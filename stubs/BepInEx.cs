@@ -116,6 +116,8 @@ namespace BepInEx.Configuration
         public object DefaultValue { get; internal set; }
         public abstract object BoxedValue { get; set; }
         internal ConfigFile File;
+        /// <summary>Sets the value from its text in the .cfg file, as a settings manager does.</summary>
+        public void SetSerializedValue(string text) { Parse(text, DefaultValue.GetType()); }
         internal string Serialize() { return BoxedValue is bool b ? (b ? "true" : "false") : Convert.ToString(BoxedValue, CultureInfo.InvariantCulture); }
         internal void Parse(string text, Type t)
         {
@@ -157,6 +159,7 @@ namespace BepInEx.Configuration
         public bool SaveOnConfigSet { get; set; } = true;
 
         public ConfigFile(string path, bool saveOnInit) { ConfigFilePath = path; Reload(); }
+        public ConfigEntryBase this[string section, string key] => entries.First(e => e.Section == section && e.Key == key);
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) { return Bind(section, key, defaultValue, new ConfigDescription(description)); }
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription description = null)

@@ -1,0 +1,68 @@
+/*
+ * Test helpers: a fresh game folder, and a run of the example host on it (a separate process, as
+ * the plug-in starts once per game), fed commands on standard input. PNG pictures and zip archives
+ * for packs are written with the plug-in's own PNG writer.
+ */
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+
+namespace Exuvia.Tests
+{
+    internal static class Game
+    {
+        internal static string NewFolder()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "exuvia-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(dir, "Skins"));
+            return dir;
+        }
+
+        /// <summary>Starts the example host on the folder, sends the commands and then quit, and returns all it printed.</summary>
+        internal static string Run(string gameDir, params string[] commands)
+        {
+            string exe = Path.Combine(AppContext.BaseDirectory, "Example.dll");
+            var start = new ProcessStartInfo("dotnet", "exec \"" + exe + "\" \"" + gameDir + "\"")
+            {
+                RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
+            };
+            using (var p = Process.Start(start))
+            {
+                var err = p.StandardError.ReadToEndAsync();
+                foreach (string c in commands) p.StandardInput.WriteLine(c);
+                p.StandardInput.WriteLine("quit");
+                p.StandardInput.Close();
+                string output = p.StandardOutput.ReadToEnd();
+                if (!p.WaitForExit(120000)) { p.Kill(); throw new TimeoutException(output); }
+                return output + err.Result;
+            }
+        }
+
+        /// <summary>The lines of a run's output after the last command that starts with after.</summary>
+        internal static string After(string output, string after)
+        {
+            int at = output.LastIndexOf("> " + after, StringComparison.Ordinal);
+            return at < 0 ? "" : output.Substring(at);
+        }
+
+        /// <summary>Writes a w×h PNG of one colour.</summary>
+        internal static string Png(string path, int w, int h, byte r, byte g, byte b, byte a = 255)
+        {
+            var rgba = new byte[w * h * 4];
+            for (int i = 0; i < rgba.Length; i += 4) { rgba[i] = r; rgba[i + 1] = g; rgba[i + 2] = b; rgba[i + 3] = a; }
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllBytes(path, Exuvia.Png.Encode(rgba, w, h, false));
+            return path;
+        }
+
+        /// <summary>Packs a folder into a zip archive with its files under their relative paths.</summary>
+        internal static string Zip(string folder, string zipPath)
+        {
+            if (File.Exists(zipPath)) File.Delete(zipPath);
+            ZipFile.CreateFromDirectory(folder, zipPath);
+            return zipPath;
+        }
+    }
+}
