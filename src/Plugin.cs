@@ -402,7 +402,7 @@ namespace Exuvia
         /// Installs packs newly placed in the Skins folder, reporting installed names, failed names
         /// and skipped DLLs. Any exception is logged as a warning, so startup goes on.
         /// </summary>
-        static void InstallNewSkins()
+        internal static void InstallNewSkins()
         {
             try
             {

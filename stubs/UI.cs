@@ -10,6 +10,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
+using UnityEngine.UI;
 
 namespace UnityEngine
 {
@@ -62,9 +63,20 @@ namespace UnityEngine.EventSystems
         public GameObject currentSelectedGameObject { get; private set; }
         public void SetSelectedGameObject(GameObject go) { currentSelectedGameObject = go; }
         void OnEnable() { if (current == null) current = this; }
-    }
 
-    public class GraphicRaycaster : UIBehaviour { }
+        /// <summary>The host's mouse click on a selectable: swallowed when a raycast-target graphic under a raycaster
+        /// sits on a canvas sorted above the target's; else a Button's onClick runs and a menu selectable is submitted.</summary>
+        public void Click(Selectable target)
+        {
+            int own = SortOf(target);
+            foreach (UnityEngine.UI.Graphic g in Object.FindObjectsOfType<UnityEngine.UI.Graphic>())
+                if (g.raycastTarget && g.GetComponentInParent<GraphicRaycaster>() != null && SortOf(g) > own) return;
+            if (target is Button button) button.onClick.Invoke();
+            if (target is MenuSelectable menu) menu.OnSubmit(new BaseEventData(this));
+        }
+
+        static int SortOf(Component c) { Canvas canvas = c.GetComponentInParent<Canvas>(); return canvas != null ? canvas.sortingOrder : int.MinValue; }
+    }
 
     public class EventTrigger : MonoBehaviour
     {
@@ -76,6 +88,8 @@ namespace UnityEngine.EventSystems
 
 namespace UnityEngine.UI
 {
+    public class GraphicRaycaster : UIBehaviour { }
+
     public class Graphic : UIBehaviour
     {
         public Color color { get; set; } = Color.white;
