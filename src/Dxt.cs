@@ -29,7 +29,7 @@ namespace Exuvia
 
         /// <summary>
         /// Writes levels mip levels of w×h RGBA pixels (top row first, as Png.Decode gives them)
-        /// into dst as BC1, or as BC3 when bc3 is true. null — готово, иначе причина.
+        /// into dst as BC1, or as BC3 when bc3 is true; returns null when done, otherwise the reason.
         /// </summary>
         internal static unsafe string Encode(byte[] pixels, int w, int h, int levels, bool bc3, byte* dst, long dstLen)
         {
