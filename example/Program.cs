@@ -232,10 +232,10 @@ static class Program
         Clip("land", 0.5f);
         var video = Make<VideoPlayer>("Intro Video");
         video.clip = new VideoClip { name = "intro" };
-        video.playOnAwake = false;
+        video.playOnAwake = true;
         var credits = Make<VideoPlayer>("Credits Video");
         credits.clip = new VideoClip { name = "credits" };
-        credits.playOnAwake = false;
+        credits.playOnAwake = true;
 
         // The interface: a canvas with an icon and a title, and the UI manager with its menus.
         var canvas = Make<Canvas>("Canvas");

@@ -1,7 +1,8 @@
 /*
  * Stand-in for Unity's scene management (UnityEngine.SceneManagementModule): one active scene at a
  * time; SceneManager.LoadScene, called by a host, makes the named scene active and raises
- * sceneLoaded. The objects a host made stay alive across loads.
+ * sceneLoaded. The objects a host made stay alive across loads; each load wakes the active video
+ * players set to play on awake (they start playing before sceneLoaded, as in Unity).
  */
 using UnityEngine.Events;
 
@@ -35,6 +36,7 @@ namespace UnityEngine.SceneManagement
             Scene old = active;
             active = new Scene(name);
             activeSceneChanged?.Invoke(old, active);
+            foreach (Video.VideoPlayer v in Object.FindObjectsOfType<Video.VideoPlayer>()) if (v.playOnAwake) v.Play();
             sceneLoaded?.Invoke(active, LoadSceneMode.Single);
         }
     }
