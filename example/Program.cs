@@ -75,7 +75,8 @@ static class Program
         }
     }
 
-    static void Frames(int n) { for (int i = 0; i < n; i++) Host.Frame(); }
+    /// <summary>Each frame takes a moment of real time, as the game's do, so the plug-in's background threads move on.</summary>
+    static void Frames(int n) { for (int i = 0; i < n; i++) { Host.Frame(); System.Threading.Thread.Sleep(1); } }
 
     static void Load(string name)
     {

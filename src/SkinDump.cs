@@ -47,7 +47,7 @@ namespace Exuvia
 
         /// <summary>
         /// True while sheets wait or a worker still runs. Begin refuses to start a second export
-        /// while it holds, and Tick does nothing once it is false.
+        /// while it holds, and Tick does nothing once it is false and the summary is written.
         /// </summary>
         internal static bool Busy { get { return queue.Count > 0 || running > 0; } }
 
@@ -208,7 +208,8 @@ namespace Exuvia
         /// </summary>
         internal static void Tick()
         {
-            if (!Busy) return;
+            // After the last worker ends, one more call still runs, to write the summary.
+            if (!Busy && clock == null) return;
             // Атлас читается с GPU на главном потоке, а кадрирование и запись
             // идут не более чем на двух фоновых потоках, у каждого свой атлас.
             if (queue.Count > 0 && running < 2)

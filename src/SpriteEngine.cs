@@ -1425,7 +1425,11 @@ namespace Exuvia
                     Plugin.Log.LogWarning("Exuvia: не читается " + slot.File.Path);
                     return;
                 }
-                build.Pages[slot.Page].SetPixels32(slot.X, slot.Y, slot.W, slot.H, scratch.GetPixels32());
+                // LoadImage gives rows bottom first; the page holds each picture top row at Y, as
+                // PageWork writes it and the uvs expect, so the rows are turned over.
+                Color32[] px = scratch.GetPixels32(), rows = new Color32[px.Length];
+                for (int y = 0; y < slot.H; y++) Array.Copy(px, (slot.H - 1 - y) * slot.W, rows, y * slot.W, slot.W);
+                build.Pages[slot.Page].SetPixels32(slot.X, slot.Y, slot.W, slot.H, rows);
                 slot.Done = true;
             }
             catch (Exception e)
