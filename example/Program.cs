@@ -24,6 +24,7 @@ static class Program
     static readonly List<AudioClip> clips = new List<AudioClip>();
     static UIManager ui;
     static Plugin plugin;
+    static SpriteRenderer lantern;
 
     static int Main(string[] args)
     {
@@ -81,6 +82,7 @@ static class Program
     static void Load(string name)
     {
         GameManager.instance.sceneName = name;
+        if (lantern != null) lantern.gameObject.SetActive(name == "Cave");
         SceneManager.LoadScene(name);
         Frames(1);
     }
@@ -172,7 +174,9 @@ static class Program
     static Sprite SpriteOf(string texName, Color32 c)
     {
         Texture2D t = Picture(texName, 32, 32, (x, y) => c);
-        return Sprite.Create(t, new Rect(0, 0, 32, 32), new Vector2(0.5f, 0.5f), 100f);
+        Sprite s = Sprite.Create(t, new Rect(0, 0, 32, 32), new Vector2(0.5f, 0.5f), 100f);
+        s.name = texName;
+        return s;
     }
 
     static AudioClip Clip(string name, float value)
@@ -222,6 +226,11 @@ static class Program
 
         var sign = Make<SpriteRenderer>("Sign");
         sign.sprite = SpriteOf("sign_tex", new Color32(200, 50, 50, 255));
+        sign.gameObject.AddComponent<Animated>().own = sign.sprite;
+        // A lantern that the Cave scene switches on.
+        lantern = Make<SpriteRenderer>("Lantern");
+        lantern.sprite = SpriteOf("lantern_tex", new Color32(250, 220, 90, 255));
+        lantern.gameObject.SetActive(false);
         var lamp = Make<SpriteRenderer>("Lamp");
         lamp.sprite = SpriteOf("lamp_tex", new Color32(255, 255, 255, 255));
         lamp.color = new Color(1f, 0.5f, 0f, 1f);
@@ -297,4 +306,11 @@ static class Program
             positions = new[] { new Vector3(-w / 200f, 0, 0), new Vector3(w / 200f, 0, 0), new Vector3(-w / 200f, h / 100f, 0), new Vector3(w / 200f, h / 100f, 0) },
         };
     }
+}
+
+/// <summary>The game's animation of an object: sets its own sprite again every frame.</summary>
+class Animated : MonoBehaviour
+{
+    public Sprite own;
+    void Update() { GetComponent<SpriteRenderer>().sprite = own; }
 }
