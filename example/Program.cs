@@ -146,6 +146,8 @@ static class Program
             Console.WriteLine("sprite " + r.name + ": " + (r.sprite != null ? Describe(r.sprite.texture) : "none") + " color " + r.color);
         foreach (Image i in UnityEngine.Object.FindObjectsOfType<Image>())
             Console.WriteLine("image " + i.name + ": " + (i.sprite != null ? Describe(i.sprite.texture) : "none"));
+        foreach (RawImage i in UnityEngine.Object.FindObjectsOfType<RawImage>())
+            if (i.enabled) Console.WriteLine("raw image " + i.name + ": " + Describe(i.texture));
         foreach (ParticleSystem p in UnityEngine.Object.FindObjectsOfType<ParticleSystem>())
             Console.WriteLine("particles " + p.name + ": start color " + p.main.startColor.color);
         Console.WriteLine("ambient " + RenderSettings.ambientLight);

@@ -1,7 +1,8 @@
 /*
  * Thumb, in process: the cover of a Customizer pack comes from the hero's sheet, cropped to one
  * frame and shrunk to fit 320 pixels with its shape kept; a pack with no picture gives no source,
- * and a broken picture gives a reason instead of pixels.
+ * and a broken picture gives a reason instead of pixels. Through the example host, the skins screen
+ * shows such a cover, writes it to the preview cache and takes it from there at the next start.
  */
 using System;
 using System.IO;
@@ -68,6 +69,19 @@ namespace Exuvia.Tests
             string dir = Path.Combine(Path.GetTempPath(), "exuvia-thumb-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             return dir;
+        }
+
+        [Fact]
+        public void SkinsScreenShowsAMadeCoverAndTakesItFromTheCacheNextStart()
+        {
+            string game = Game.NewFolder();
+            Game.Png(Path.Combine(game, "Skins", "Blue", "Knight", "atlas0.png"), 64, 64, 0, 0, 255);
+            string[] open = { "pause", "click Skins", "frames 30", "show" };
+            Assert.Contains("raw image Exuvia Preview: Exuvia Preview 64x64 pixel(0,0)=RGBA(0, 0, 255, 255)", Game.After(Game.Run(game, open), "show"));
+            string cached = Assert.Single(Directory.GetFiles(Path.Combine(game, "BepInEx", "cache", "Exuvia", "previews")));
+            // A different picture in the cache file shows that the next start reads it instead of making one.
+            Game.Png(cached, 20, 10, 255, 0, 0);
+            Assert.Contains("raw image Exuvia Preview: Exuvia Preview 20x10 pixel(0,0)=RGBA(255, 0, 0, 255)", Game.After(Game.Run(game, open), "show"));
         }
     }
 }
