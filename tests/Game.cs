@@ -8,6 +8,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Text;
 
 namespace Exuvia.Tests
 {
@@ -20,8 +21,12 @@ namespace Exuvia.Tests
             return dir;
         }
 
-        /// <summary>Starts the example host on the folder, sends the commands and then quit, and returns all it printed.</summary>
-        internal static string Run(string gameDir, params string[] commands)
+        /// <summary>
+        /// Starts the example host on the folder, sends the steps and then quit, and returns all it
+        /// printed. A step is a command, or an action that the test runs once the host has done
+        /// every command before it (to change files while the game runs).
+        /// </summary>
+        internal static string Run(string gameDir, params object[] steps)
         {
             string exe = Path.Combine(AppContext.BaseDirectory, "Example.dll");
             var start = new ProcessStartInfo("dotnet", "exec \"" + exe + "\" \"" + gameDir + "\"")
@@ -31,11 +36,23 @@ namespace Exuvia.Tests
             using (var p = Process.Start(start))
             {
                 var err = p.StandardError.ReadToEndAsync();
-                foreach (string c in commands) p.StandardInput.WriteLine(c);
+                var output = new StringBuilder();
+                foreach (object step in steps)
+                {
+                    if (step is Action act)
+                    {
+                        // The host echoes a command before running it, so this echo follows the earlier commands' work.
+                        p.StandardInput.WriteLine("frames 0");
+                        string line;
+                        while ((line = p.StandardOutput.ReadLine()) != null && output.AppendLine(line) != null && line != "> frames 0") { }
+                        act();
+                    }
+                    else p.StandardInput.WriteLine((string)step);
+                }
                 p.StandardInput.WriteLine("quit");
                 p.StandardInput.Close();
-                string output = p.StandardOutput.ReadToEnd();
-                if (!p.WaitForExit(120000)) { p.Kill(); throw new TimeoutException(output); }
+                output.Append(p.StandardOutput.ReadToEnd());
+                if (!p.WaitForExit(120000)) { p.Kill(); throw new TimeoutException(output.ToString()); }
                 return output + err.Result;
             }
         }
