@@ -26,7 +26,9 @@ namespace Exuvia.Tests
         [Fact]
         public void ImageIsSwappedAndGivenBackWhenThePackIsOff()
         {
-            string o = Game.Run(Moss(), "frames 40", "show", "key Backslash", "click Disable all", "frames 20", "show");
+            string game = Moss();
+            string o = Game.Run(game, "frames 40", "show", "key Backslash", "click Disable all", "frames 20", "show");
+            Assert.DoesNotContain("Moss", File.ReadAllText(Path.Combine(game, "BepInEx", "config", "elratra.exuvia.stitch.txt")));
             Assert.Contains("image Icon: Exuvia T2D icon_tex 32x32 pixel(0,0)=RGBA(0, 0, 255, 255)", o.Substring(0, o.IndexOf("> key")));
             Assert.Contains("image Icon: icon_tex 32x32 pixel(0,0)=RGBA(50, 200, 50, 255)", Game.After(o, "show"));
         }
