@@ -39,8 +39,7 @@ namespace Exuvia.Tests
             Game.Png(Path.Combine(sw, "Sprites", "Knight", "atlas0", "idle_0.png"), 16, 32, 0, 0, 255);
             Game.Png(Path.Combine(sw, "Sets", "Dark", "Sprites", "Knight", "atlas0", "idle_0.png"), 16, 32, 255, 0, 0);
             File.WriteAllText(Path.Combine(sw, "conditions.json"), "{\"sets\":[{\"name\":\"Dark\",\"when\":{\"scene\":\"Cave\"}}]}");
-            Directory.CreateDirectory(Path.Combine(game, "BepInEx", "config"));
-            File.WriteAllText(Path.Combine(game, "BepInEx", "config", "elratra.exuvia.stitch.txt"), "Moss\n");
+            Game.Config(game, "elratra.exuvia.stitch.txt", "Moss\n");
             string o = Game.Run(game, "scene Cave", "frames 40", "show", "scene Town", "frames 40", "show");
             Assert.Contains("frame Knight/idle_0: Exuvia Knight 0 16x32 pixel(0,0)=RGBA(255, 0, 0, 255)", o.Substring(0, o.IndexOf("> scene Town")));
             Assert.Contains("frame Knight/idle_0: Exuvia Knight 0 16x32 pixel(0,0)=RGBA(0, 0, 255, 255)", Game.After(o, "show"));

@@ -15,8 +15,7 @@ namespace Exuvia.Tests
             game = Game.NewFolder();
             string sw = Path.Combine(game, "Skins", "Moss", "Stitchwork");
             Game.Png(Path.Combine(sw, "Sprites", "Knight", "atlas0", "idle_0.png"), 16, 32, 0, 0, 255);
-            Directory.CreateDirectory(Path.Combine(game, "BepInEx", "config"));
-            File.WriteAllText(Path.Combine(game, "BepInEx", "config", "elratra.exuvia.stitch.txt"), "Moss\n");
+            Game.Config(game, "elratra.exuvia.stitch.txt", "Moss\n");
             return sw;
         }
 

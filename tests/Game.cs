@@ -44,7 +44,8 @@ namespace Exuvia.Tests
                         // The host echoes a command before running it, so this echo follows the earlier commands' work.
                         p.StandardInput.WriteLine("frames 0");
                         string line;
-                        while ((line = p.StandardOutput.ReadLine()) != null && output.AppendLine(line) != null && line != "> frames 0") { }
+                        do { line = p.StandardOutput.ReadLine(); output.AppendLine(line); }
+                        while (line != null && line != "> frames 0");
                         act();
                     }
                     else p.StandardInput.WriteLine((string)step);
@@ -55,6 +56,14 @@ namespace Exuvia.Tests
                 if (!p.WaitForExit(120000)) { p.Kill(); throw new TimeoutException(output.ToString()); }
                 return output + err.Result;
             }
+        }
+
+        /// <summary>Writes a file of the loader's config folder before the start: the settings (Plugin.Guid + ".cfg") or the layered packs' state file.</summary>
+        internal static void Config(string gameDir, string file, string text)
+        {
+            string dir = Path.Combine(gameDir, "BepInEx", "config");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, file), text);
         }
 
         /// <summary>The lines of a run's output after the last command that starts with after.</summary>

@@ -19,8 +19,7 @@ namespace Exuvia.Tests
             string game = Game.NewFolder();
             string atlas = Game.Png(Path.Combine(game, "Skins", "Blue", "Knight", "atlas0.png"), 64, 64, 0, 0, 255);
             File.WriteAllText(Path.Combine(game, "Skins", "Blue", "active.txt"), "");
-            Directory.CreateDirectory(Path.Combine(game, "BepInEx", "config"));
-            File.WriteAllText(Path.Combine(game, "BepInEx", "config", Plugin.Guid + ".cfg"), "[General]\nHotReload = " + (on ? "true" : "false") + "\n");
+            Game.Config(game, Plugin.Guid + ".cfg", "[General]\nHotReload = " + (on ? "true" : "false") + "\n");
             Action repaint = () => { Game.Png(atlas, 64, 64, 255, 0, 0); Thread.Sleep(300); };
             // The scene load's follow-up rescans (up to 2.5 s) are over before the change.
             string o = Game.Run(game, "frames 200", "show", repaint, "frames 120", "show");

@@ -20,20 +20,13 @@ namespace Exuvia.Tests
             return game;
         }
 
-        static string Config(string game, string text)
-        {
-            Directory.CreateDirectory(Path.Combine(game, "BepInEx", "config"));
-            File.WriteAllText(Path.Combine(game, "BepInEx", "config", Plugin.Guid + ".cfg"), text);
-            return game;
-        }
-
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
         public void EnablingAPackReplacesTheAtlasAndTurnsOffTheOneItClashesWith(bool background)
         {
             string game = Pack(Pack(Game.NewFolder(), "Blue", 0, 0, 255, true), "Red", 255, 0, 0, false);
-            Config(game, "[General]\nBackgroundDecode = " + (background ? "true" : "false") + "\n");
+            Game.Config(game, Plugin.Guid + ".cfg", "[General]\nBackgroundDecode = " + (background ? "true" : "false") + "\n");
             string o = Game.Run(game, "frames 10", "show", "key Backslash", "click [  ]  Red", "click Enable", "key Backslash", "frames 10", "show");
             Assert.Contains("atlas Knight: atlas0 64x64 pixel(0,0)=RGBA(0, 0, 255, 255)", o.Substring(0, o.IndexOf("> key")));
             Assert.Contains("atlas Knight: atlas0 64x64 pixel(0,0)=RGBA(255, 0, 0, 255)", Game.After(o, "show"));

@@ -23,10 +23,8 @@ namespace Exuvia.Tests
             for (int i = 0; i < rgba.Length; i += 4) { rgba[i] = (byte)(i < rgba.Length / 2 ? 0 : 255); rgba[i + 2] = (byte)(255 - rgba[i]); rgba[i + 3] = 255; }
             Directory.CreateDirectory(Path.GetDirectoryName(frame));
             File.WriteAllBytes(frame, Exuvia.Png.Encode(rgba, 16, 32, false));
-            string config = Path.Combine(game, "BepInEx", "config");
-            Directory.CreateDirectory(config);
-            File.WriteAllText(Path.Combine(config, "elratra.exuvia.stitch.txt"), "Moss\n");
-            File.WriteAllText(Path.Combine(config, Plugin.Guid + ".cfg"), "[General]\nBackgroundDecode = " + (background ? "true" : "false") + "\n");
+            Game.Config(game, "elratra.exuvia.stitch.txt", "Moss\n");
+            Game.Config(game, Plugin.Guid + ".cfg", "[General]\nBackgroundDecode = " + (background ? "true" : "false") + "\n");
             string o = Game.Run(game, "frames 40", "show", "key Backslash", "click Disable all", "frames 20", "show");
             // The page keeps the picture's top row first, so the uvs turn it over: the frame's
             // bottom corners read the page's last row, which must be the picture's red bottom.

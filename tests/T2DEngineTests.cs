@@ -18,8 +18,7 @@ namespace Exuvia.Tests
             Game.Png(Path.Combine(t2d, "sign_tex.png"), 32, 32, 0, 255, 0);
             Game.Png(Path.Combine(t2d, "icon_tex.png"), 32, 32, 0, 0, 255);
             Game.Png(Path.Combine(t2d, "lantern_tex.png"), 32, 32, 255, 0, 255);
-            Directory.CreateDirectory(Path.Combine(game, "BepInEx", "config"));
-            File.WriteAllText(Path.Combine(game, "BepInEx", "config", "elratra.exuvia.stitch.txt"), "Moss\n");
+            Game.Config(game, "elratra.exuvia.stitch.txt", "Moss\n");
             return game;
         }
 
