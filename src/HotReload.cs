@@ -77,7 +77,7 @@ namespace Exuvia
         }
 
         // Каждый кадр: когда изменения улеглись — перечитать скины.
-        internal static void Tick()
+        internal static void Tick(Menu menu)
         {
             if (watcher == null) return;
             float now = Time.unscaledTime;
@@ -92,16 +92,15 @@ namespace Exuvia
             }
             if (!pending || now < reloadAt) return;
             pending = false;
-            Reload();
+            Reload(menu);
         }
 
         /// <summary>
-        /// The same steps as Menu.Reload, which is an instance method out of reach here, with the
-        /// startup's install of new archives: the stores are rescanned, then every engine is asked
-        /// for a fresh pass. The window's rows
-        /// are rebuilt by the window itself when it next reloads.
+        /// The same steps as Menu.Reload, with the startup's install of new archives: the stores are
+        /// rescanned, the menu's rows are rebuilt on the new packs, then every engine is asked for a
+        /// fresh pass.
         /// </summary>
-        private static void Reload()
+        private static void Reload(Menu menu)
         {
             try
             {
@@ -110,6 +109,7 @@ namespace Exuvia
                 Plugin.InstallNewSkins();
                 PackStore.Scan();
                 StitchStore.Scan();
+                menu.BuildRows();
                 Plugin.Log.LogInfo("Exuvia: в папке Skins есть изменения — скины перечитаны за " + t.ElapsedMilliseconds + " мс.");
                 Engine.Request();
                 SpriteEngine.Request();

@@ -328,7 +328,7 @@ namespace Exuvia
         /// <summary>
         /// Clears dllNotes together with the rows, so notes for changed folders are read fresh.
         /// </summary>
-        private void BuildRows()
+        internal void BuildRows()
         {
             rows.Clear();
             dllNotes.Clear();

@@ -668,7 +668,7 @@ namespace Exuvia
             T2D.Tick();
             Preview.Tick();
             SkinDump.Tick();
-            HotReload.Tick();
+            HotReload.Tick(menu);
             long tSprites = Stopwatch.GetTimestamp();
             SpriteEngine.Tick(TickBudgetMs);
             long tLate = Stopwatch.GetTimestamp();
