@@ -22,6 +22,8 @@ using UnityEngine.Video;
 static class Program
 {
     static readonly List<AudioClip> clips = new List<AudioClip>();
+    /// <summary>The source set up for a clip, played whatever clip the plug-in has put on it.</summary>
+    static readonly Dictionary<string, AudioSource> sources = new Dictionary<string, AudioSource>();
     static UIManager ui;
     static Plugin plugin;
     static SpriteRenderer lantern;
@@ -115,9 +117,8 @@ static class Program
 
     static void Play(string name)
     {
-        AudioSource src = UnityEngine.Object.FindObjectsOfType<AudioSource>().FirstOrDefault(s => s.clip != null && s.clip.name == name);
         AudioClip clip = clips.FirstOrDefault(c => c.name == name);
-        if (src != null) src.Play();
+        if (sources.TryGetValue(name, out AudioSource src)) src.Play();
         else if (clip != null) UnityEngine.Object.FindObjectOfType<AudioSource>().PlayOneShot(clip);
         else { Console.WriteLine("no clip " + name); return; }
         Frames(1);
@@ -241,6 +242,7 @@ static class Program
 
         var audio = Make<AudioSource>("Audio");
         audio.clip = Clip("jump", 0.25f);
+        sources["jump"] = audio;
         Clip("land", 0.5f);
         var video = Make<VideoPlayer>("Intro Video");
         video.clip = new VideoClip { name = "intro" };
