@@ -221,7 +221,6 @@ namespace Exuvia
         // PNG из Path в Dst, нижняя строка первой.
         private static unsafe void Decode(DecodeJob job)
         {
-            if (job.Dst == IntPtr.Zero) { job.Problem = "некуда писать"; return; }
             int len;
             byte[] data = Png.ReadFile(job.Path, out len);
             PngHead head = Png.Parse(data, len);

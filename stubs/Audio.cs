@@ -25,7 +25,6 @@ namespace UnityEngine
             return new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, data = new float[lengthSamples * channels] };
         }
         public bool SetData(float[] d, int offsetSamples) { Array.Copy(d, 0, data, offsetSamples * channels, Math.Min(d.Length, data.Length - offsetSamples * channels)); return true; }
-        public bool GetData(float[] d, int offsetSamples) { Array.Copy(data, offsetSamples * channels, d, 0, Math.Min(d.Length, data.Length - offsetSamples * channels)); return true; }
     }
 
     public sealed class AudioSource : Behaviour
@@ -33,13 +32,11 @@ namespace UnityEngine
         /// <summary>The clip the last Play or PlayOneShot on any source played.</summary>
         public static AudioClip LastPlayed;
         public AudioClip clip { get; set; }
-        public float volume { get; set; } = 1f;
         public bool isPlaying { get; private set; }
         public void Play() { PlayHelper(this, 0); }
         public void Play(ulong delay) { PlayHelper(this, delay); }
         public void PlayOneShot(AudioClip clip) { PlayOneShotHelper(this, clip, 1f); }
         public void PlayOneShot(AudioClip clip, float volumeScale) { PlayOneShotHelper(this, clip, volumeScale); }
-        public void Stop() { isPlaying = false; }
         [MethodImpl(MethodImplOptions.NoInlining)]
         static void PlayHelper(AudioSource source, ulong delay) { source.isPlaying = true; LastPlayed = source.clip; }
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -71,8 +71,6 @@ namespace BepInEx.Logging
         public void LogInfo(object data) { Log(LogLevel.Info, data); }
         public void LogWarning(object data) { Log(LogLevel.Warning, data); }
         public void LogError(object data) { Log(LogLevel.Error, data); }
-        public void LogMessage(object data) { Log(LogLevel.Message, data); }
-        public void LogDebug(object data) { Log(LogLevel.Debug, data); }
     }
 }
 
@@ -156,7 +154,6 @@ namespace BepInEx.Configuration
         readonly List<ConfigEntryBase> entries = new List<ConfigEntryBase>();
         readonly Dictionary<string, string> orphans = new Dictionary<string, string>();
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
 
         public ConfigFile(string path, bool saveOnInit) { ConfigFilePath = path; Reload(); }
         public ConfigEntryBase this[string section, string key] => entries.First(e => e.Section == section && e.Key == key);
@@ -194,7 +191,7 @@ namespace BepInEx.Configuration
             }
         }
 
-        internal void Changed(ConfigEntryBase e) { if (SaveOnConfigSet && entries.Contains(e)) Save(); }
+        internal void Changed(ConfigEntryBase e) { if (entries.Contains(e)) Save(); }
 
         public void Save()
         {

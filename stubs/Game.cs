@@ -107,11 +107,10 @@ public sealed class FixVerticalAlign : MonoBehaviour { public void AlignAuto() {
 public sealed class MenuButtonListCondition : MonoBehaviour { }
 public sealed class AutoLocalizeTextUI : MonoBehaviour { }
 
-/// <summary>The game's FSM that plays the subtitle animation; it remembers the events sent.</summary>
+/// <summary>The game's FSM that plays the subtitle animation; there is no animation here.</summary>
 public sealed class PlayMakerFSM
 {
-    public readonly List<string> Events = new List<string>();
-    public void SendEvent(string name) { Events.Add(name); }
+    public void SendEvent(string name) { }
 }
 
 public class UIManager : MonoBehaviour
@@ -182,7 +181,6 @@ public class UIManager : MonoBehaviour
 public class MenuSelectable : Selectable
 {
     public Animator flashEffect;
-    public readonly List<string> Played = new List<string>();
     protected void PlaySubmitSound() { UIManager.instance?.uiAudioPlayer?.PlaySelect(); }
     public void ForceDeselect() { if (EventSystem.current != null && EventSystem.current.currentSelectedGameObject == gameObject) EventSystem.current.SetSelectedGameObject(null); }
     public virtual void OnSubmit(BaseEventData eventData) { }
@@ -238,7 +236,6 @@ public class tk2dSpriteDefinition
     public FlipMode flipped;
     public Material material;
     public Material materialInst;
-    public int materialId;
 }
 
 public class tk2dSpriteCollectionData : MonoBehaviour

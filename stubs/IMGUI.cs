@@ -71,7 +71,6 @@ namespace UnityEngine
     {
         public static GUILayoutOption Width(float w) { return new GUILayoutOption(); }
         public static GUILayoutOption Height(float h) { return new GUILayoutOption(); }
-        public static GUILayoutOption ExpandWidth(bool e) { return new GUILayoutOption(); }
         public static void BeginArea(Rect r) { }
         public static void EndArea() { }
         public static void BeginHorizontal(params GUILayoutOption[] o) { }

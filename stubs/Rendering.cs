@@ -1,7 +1,7 @@
 /*
  * Stand-in for Unity's 2D renderers and particles (UnityEngine.CoreModule and ParticleSystemModule):
  * Renderer with its materials, SpriteRenderer with sprite and colour (its sprite setter is a real
- * method that Harmony can patch), ParticleSystem with its main module's start colour, and Camera.
+ * method that Harmony can patch), ParticleSystem with its main module's start colour.
  */
 using System;
 using System.Runtime.CompilerServices;
@@ -14,7 +14,6 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public Material sharedMaterial { get => mats.Length > 0 ? mats[0] : null; set => mats = new[] { value }; }
         public Material material { get => sharedMaterial; set => sharedMaterial = value; }
-        public Material[] sharedMaterials { get => mats; set => mats = value; }
         public Material[] materials { get => mats; set => mats = value; }
         public int sortingOrder { get; set; }
     }
@@ -24,12 +23,10 @@ namespace UnityEngine
         Sprite current;
         public Sprite sprite { get => current; [MethodImpl(MethodImplOptions.NoInlining)] set { bool other = current != value; current = value; if (other) Changed?.Invoke(this); } }
         public Color color { get; set; } = Color.white;
-        public bool flipX { get; set; }
         public bool isVisible => enabled && gameObject.activeInHierarchy;
         internal static event Events.UnityAction<SpriteRenderer> Changed;
         /// <summary>The callback runs whenever a renderer's sprite is set to another one.</summary>
         public void RegisterSpriteChangeCallback(Events.UnityAction<SpriteRenderer> callback) { Changed -= callback; Changed += callback; }
-        public bool flipY { get; set; }
     }
 
     public class MeshRenderer : Renderer { }
@@ -63,11 +60,5 @@ namespace UnityEngine
             internal MainModule(ParticleSystem p) { owner = p; }
             public MinMaxGradient startColor { get => owner.StartColor; set => owner.StartColor = value; }
         }
-    }
-
-    public class Camera : Behaviour
-    {
-        public Color backgroundColor { get; set; }
-        public static Camera main => FindObjectOfType<Camera>();
     }
 }

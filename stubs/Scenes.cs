@@ -15,9 +15,6 @@ namespace UnityEngine.SceneManagement
         readonly string sceneName;
         internal Scene(string name) { sceneName = name; }
         public string name => sceneName ?? "";
-        public bool IsValid() { return sceneName != null; }
-        public bool isLoaded => sceneName != null;
-        public int buildIndex => 0;
         public int handle => name.GetHashCode();
         public static bool operator ==(Scene a, Scene b) { return a.name == b.name; }
         public static bool operator !=(Scene a, Scene b) { return a.name != b.name; }
@@ -57,7 +54,6 @@ namespace UnityEngine.Events
         public void SetPersistentListenerState(int index, UnityEventCallState state) { }
         readonly System.Collections.Generic.List<UnityAction> calls = new System.Collections.Generic.List<UnityAction>();
         public void AddListener(UnityAction a) { calls.Add(a); }
-        public void RemoveListener(UnityAction a) { calls.Remove(a); }
         public void RemoveAllListeners() { calls.Clear(); }
         public void Invoke() { foreach (UnityAction a in calls.ToArray()) a(); }
     }

@@ -62,7 +62,6 @@ namespace UnityEngine
         }
 
         public bool Reinitialize(int w, int h, GraphicsFormat f, bool hasMipMap) { Init(w, h, Formats.ToTexture(f), hasMipMap ? Formats.FullChain(w, h) : 1, Formats.IsSrgb(f)); return true; }
-        public bool Reinitialize(int w, int h) { Init(w, h, format, levels, isDataSRGB); return true; }
 
         public unsafe Unity.Collections.NativeArray<T> GetRawTextureData<T>() where T : unmanaged
         {
@@ -70,11 +69,6 @@ namespace UnityEngine
         }
         public byte[] GetRawTextureData() { return (byte[])data.Clone(); }
         public void LoadRawTextureData(byte[] bytes) { if (bytes.Length < data.Length) throw new UnityException("LoadRawTextureData: not enough data provided"); Buffer.BlockCopy(bytes, 0, data, 0, data.Length); }
-        public unsafe void LoadRawTextureData(IntPtr ptr, int size)
-        {
-            if (size < data.Length) throw new UnityException("LoadRawTextureData: not enough data provided");
-            fixed (byte* d = data) Buffer.MemoryCopy((void*)ptr, d, data.Length, data.Length);
-        }
 
         public Color32[] GetPixels32() { return GetPixels32(0); }
         public Color32[] GetPixels32(int level)
@@ -219,12 +213,10 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Rect textureRect => rect;
         /// <summary>In pixels from the rect's lower left corner.</summary>
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
         public Vector4 border { get; private set; }
-        public Vector2[] uv => new Vector2[0];
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f, uint extrude = 0, SpriteMeshType meshType = SpriteMeshType.Tight, Vector4 border = default)
         {
             return new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit, border = border };
@@ -235,7 +227,6 @@ namespace UnityEngine
     {
         internal static readonly Dictionary<string, Color> Globals = new Dictionary<string, Color>();
         public static void SetGlobalColor(string name, Color c) { Globals[name] = c; }
-        public static Color GetGlobalColor(string name) { return Globals.TryGetValue(name, out Color c) ? c : Color.clear; }
         public static Shader Find(string name) { return new Shader { name = name }; }
     }
 
@@ -362,7 +353,6 @@ namespace Unity.Collections
         internal readonly void* Ptr;
         public int Length { get; }
         internal NativeArray(void* ptr, int length) { Ptr = ptr; Length = length; }
-        public bool IsCreated => Ptr != null;
         public T this[int i] { get => ((T*)Ptr)[i]; set => ((T*)Ptr)[i] = value; }
         public T[] ToArray() { var a = new T[Length]; for (int i = 0; i < Length; i++) a[i] = this[i]; return a; }
     }
@@ -373,6 +363,5 @@ namespace Unity.Collections.LowLevel.Unsafe
     public static unsafe class NativeArrayUnsafeUtility
     {
         public static void* GetUnsafePtr<T>(Unity.Collections.NativeArray<T> a) where T : unmanaged { return a.Ptr; }
-        public static void* GetUnsafeReadOnlyPtr<T>(Unity.Collections.NativeArray<T> a) where T : unmanaged { return a.Ptr; }
     }
 }

@@ -19,7 +19,6 @@ namespace UnityEngine
         public float alpha { get; set; } = 1f;
         public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
-        public bool ignoreParentGroups { get; set; }
     }
 
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
@@ -27,7 +26,6 @@ namespace UnityEngine
     {
         public RenderMode renderMode { get; set; }
         public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
     }
 
     public class Animator : Behaviour
@@ -102,8 +100,6 @@ namespace UnityEngine.UI
     {
         Sprite current;
         public Sprite sprite { get => current; [MethodImpl(MethodImplOptions.NoInlining)] set => current = value; }
-        public Sprite overrideSprite { get => current; set => current = value; }
-        public bool preserveAspect { get; set; }
         public Material material { get; set; }
         public Texture mainTexture => current != null ? current.texture : null;
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -147,7 +143,6 @@ namespace UnityEngine.UI
 
         public virtual void Select() { if (EventSystem.current != null) EventSystem.current.SetSelectedGameObject(gameObject); OnSelect(null); }
         public virtual void OnSelect(BaseEventData eventData) { }
-        public virtual void OnDeselect(BaseEventData eventData) { }
 
         /// <summary>Moves the selection along the navigation, or to the next active sibling row.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -180,7 +175,6 @@ namespace UnityEngine.UI
     public sealed class LayoutElement : UIBehaviour
     {
         public bool ignoreLayout { get; set; }
-        public float minWidth { get; set; } = -1;
         public float minHeight { get; set; } = -1;
         public float preferredWidth { get; set; } = -1;
         public float preferredHeight { get; set; } = -1;
@@ -188,5 +182,4 @@ namespace UnityEngine.UI
         public float flexibleHeight { get; set; } = -1;
     }
     public sealed class ContentSizeFitter : UIBehaviour { }
-    public sealed class CanvasScaler : UIBehaviour { }
 }

@@ -71,8 +71,6 @@ namespace UnityEngine
     {
         public float x, y, width, height;
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-        public float xMin => x;
-        public float yMin => y;
         public float xMax => x + width;
         public float yMax => y + height;
         public Vector2 size => new Vector2(width, height);
@@ -120,9 +118,7 @@ namespace UnityEngine
         public static float Min(float a, float b) { return Math.Min(a, b); }
         public static int Min(int a, int b) { return Math.Min(a, b); }
         public static int RoundToInt(float v) { return (int)Math.Round(v, MidpointRounding.ToEven); }
-        public static int FloorToInt(float v) { return (int)Math.Floor(v); }
         public static int CeilToInt(float v) { return (int)Math.Ceiling(v); }
-        public static float Lerp(float a, float b, float t) { return a + (b - a) * Clamp01(t); }
     }
 
     public static class Time
@@ -131,7 +127,6 @@ namespace UnityEngine
         public static float unscaledTime { get; internal set; }
         public static float deltaTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
-        public static float realtimeSinceStartup => unscaledTime;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
     }
@@ -152,12 +147,7 @@ namespace UnityEngine
     public static class Input
     {
         public static Vector2 mouseScrollDelta { get; set; }
-        public static Vector3 mousePosition { get; set; }
         public static bool GetKeyDown(KeyCode k) { return Host.Held.Contains(k); }
-        public static bool GetKey(KeyCode k) { return Host.Held.Contains(k); }
-        public static bool GetKeyUp(KeyCode k) { return false; }
-        public static bool GetMouseButtonDown(int b) { return false; }
-        public static bool anyKeyDown => Host.Held.Count > 0;
     }
 
     public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13, Android = 11, IPhonePlayer = 8 }
@@ -170,7 +160,6 @@ namespace UnityEngine
         public static bool isMobilePlatform => platform == RuntimePlatform.Android || platform == RuntimePlatform.IPhonePlayer;
         public static SystemLanguage systemLanguage { get; set; } = SystemLanguage.English;
         public static string version => "1.0";
-        public static string persistentDataPath { get; set; } = "";
     }
 
     public static class Screen

@@ -312,7 +312,6 @@ namespace UnityEngine
     }
     public sealed class WaitForSeconds : YieldInstruction { internal readonly float Seconds; public WaitForSeconds(float s) { Seconds = s; } }
     public sealed class WaitForSecondsRealtime : YieldInstruction { internal readonly float Seconds; public WaitForSecondsRealtime(float s) { Seconds = s; } }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
 
     public class MonoBehaviour : Behaviour
     {
@@ -324,9 +323,6 @@ namespace UnityEngine
             Host.Step(c);
             return c;
         }
-        public void StopCoroutine(Coroutine c) { if (c != null) c.Finished = true; }
-        public void StopAllCoroutines() { foreach (Coroutine c in Host.Coroutines) if (c.Owner == this) c.Finished = true; }
         public void Invoke(string method, float time) { Host.Later(Time.time + time, () => Call(method)); }
-        public void CancelInvoke() { }
     }
 }

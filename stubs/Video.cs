@@ -18,13 +18,9 @@ namespace UnityEngine.Video
         public string url { get; set; } = "";
         public bool playOnAwake { get; set; } = true;
         public bool isPlaying { get; private set; }
-        public bool isPrepared { get; private set; }
         /// <summary>The clip's name or the url that the last Play started.</summary>
         public string Playing { get; private set; }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Play() { isPlaying = true; Playing = source == VideoSource.Url ? url : clip != null ? clip.name : null; }
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Prepare() { isPrepared = true; }
-        public void Stop() { isPlaying = false; }
     }
 }

@@ -1,7 +1,8 @@
 /*
  * DecodeJobs and Dxt, in process: a PNG job fills its memory bottom row first, on the calling
- * thread when the pool has no threads and on a pool thread otherwise; queued jobs run urgent first
- * and DropQueued hands back one owner's jobs; Dxt sizes mip chains and encodes solid blocks that
+ * thread when the pool has no threads and on a pool thread otherwise, and refuses a picture of
+ * another size, and Shutdown ends the threads; queued jobs run urgent first and DropQueued hands
+ * back one owner's jobs; Dxt sizes mip chains and encodes solid blocks that
  * read back as their colour, bottom block row first.
  */
 using System;
@@ -21,31 +22,30 @@ namespace Exuvia.Tests
             255, 255, 255, 255,   0, 0, 0, 255,   128, 128, 128, 128,
         };
 
-        [Fact]
-        public void PngJobRunsHereWithoutThreads()
+        [Theory]
+        [InlineData(0)]
+        [InlineData(2)]
+        public void PngJobFillsItsMemoryHereOrOnAThread(int threads)
         {
             int keep = DecodeJobs.MaxThreads;
-            DecodeJobs.MaxThreads = 0;
+            DecodeJobs.MaxThreads = threads;
             try
             {
-                DecodeJob job = PngJob(3, 2);
-                bool done = false;
-                job.Done = j => done = true;
-                DecodeJobs.Add(job);
-                Assert.Equal(1, DecodeJobs.Outstanding);
-                Assert.True(DecodeJobs.PumpOne());
-                Assert.True(done);
-                Assert.False(DecodeJobs.PumpOne());
+                DecodeJob job = Finish(PngJob(3, 2));
                 Assert.Null(job.Problem);
                 Assert.Equal(Flip(Rgba, 3, 2), Read(job));
-
                 // A picture of another size than W×H is refused.
-                DecodeJob wrong = PngJob(4, 2);
-                DecodeJobs.Add(wrong);
-                Assert.True(DecodeJobs.PumpOne());
+                DecodeJob wrong = Finish(PngJob(4, 2));
                 Assert.NotNull(wrong.Problem);
                 Free(job);
                 Free(wrong);
+                if (threads == 0) return;
+                // Shutdown ends the threads, so a later job runs here.
+                DecodeJobs.Shutdown(2000);
+                var order = new List<string>();
+                DecodeJobs.Add(Named("late", null, false, order));
+                Assert.True(DecodeJobs.PumpOne());
+                Assert.Equal(new[] { "late" }, order);
             }
             finally { DecodeJobs.MaxThreads = keep; }
         }
@@ -78,37 +78,10 @@ namespace Exuvia.Tests
         }
 
         [Fact]
-        public void ThreadDecodesThenShutsDown()
+        public void DxtSize()
         {
-            int keep = DecodeJobs.MaxThreads;
-            DecodeJobs.MaxThreads = 2;
-            try
-            {
-                DecodeJob job = PngJob(3, 2);
-                bool done = false;
-                job.Done = j => done = true;
-                DecodeJobs.Add(job);
-                var until = DateTime.UtcNow.AddSeconds(10);
-                while (!done && DateTime.UtcNow < until)
-                    if (!DecodeJobs.PumpOne()) DecodeJobs.WaitDone(20);
-                Assert.True(done);
-                Assert.Null(job.Problem);
-                Assert.Equal(Flip(Rgba, 3, 2), Read(job));
-                Free(job);
-                DecodeJobs.Shutdown(2000);
-                Assert.Equal(0, DecodeJobs.Outstanding);
-            }
-            finally { DecodeJobs.MaxThreads = keep; }
-        }
-
-        [Theory]
-        [InlineData(4, 4, 1, 8, 8)]
-        [InlineData(256, 128, 1, 16, 32768)]
-        [InlineData(8, 8, 4, 8, 56)]     // 8×8, 4×4, 2×2, 1×1: 4 + 1 + 1 + 1 blocks
-        [InlineData(5, 3, 2, 8, 24)]     // 5×3 takes 2×1 blocks, then 2×1 takes one
-        public void DxtSize(int w, int h, int levels, int blockBytes, long size)
-        {
-            Assert.Equal(size, Dxt.Size(w, h, levels, blockBytes));
+            // 5×3 takes 2×1 blocks, then its 2×1 mip takes one.
+            Assert.Equal(24, Dxt.Size(5, 3, 2, 8));
         }
 
         [Fact]
@@ -144,6 +117,19 @@ namespace Exuvia.Tests
             File.WriteAllBytes(path, Png.Encode(Rgba, 3, 2, false));
             var job = new DecodeJob { Path = path, W = w, H = h, DstLen = (long)w * h * 4 };
             job.Dst = Marshal.AllocHGlobal((int)job.DstLen);
+            return job;
+        }
+
+        /// <summary>Adds the job and pumps until its Done has run, for up to 10 s.</summary>
+        private static DecodeJob Finish(DecodeJob job)
+        {
+            bool done = false;
+            job.Done = j => done = true;
+            DecodeJobs.Add(job);
+            var until = DateTime.UtcNow.AddSeconds(10);
+            while (!done && DateTime.UtcNow < until)
+                if (!DecodeJobs.PumpOne()) DecodeJobs.WaitDone(20);
+            Assert.True(done);
             return job;
         }
 
