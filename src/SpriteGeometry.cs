@@ -44,8 +44,9 @@ namespace Exuvia
         /// <summary>
         /// Fits a newW×newH picture in place of an oldW×oldH one (both as shown) by moving the
         /// corners of src into dst, keeping the old pixel size in local units. Without a pivot the
-        /// anchor keeps one edge in place: 't' top, 'b' bottom, 'l' left, 'r' right, and anything
-        /// else the centre. A pivot (pixels from the picture's top-left corner) is put on the local
+        /// anchor keeps one edge in place: 't' top, 'b' bottom, 'l' left, 'r' right, each centred
+        /// the other way, and 'c' the centre; with none ('\0') the picture grows from the bottom
+        /// centre, keeping the bottom edge and centred across. A pivot (pixels from the picture's top-left corner) is put on the local
         /// origin instead. Returns false with dst untouched when nothing moves or the quad has no
         /// area; warn then says why for the latter. Positions describe the sprite as shown, so
         /// flipped changes nothing here.
@@ -80,7 +81,7 @@ namespace Exuvia
             else
             {
                 left = anchor == 'l' ? x0 : anchor == 'r' ? x1 - width : (x0 + x1 - width) / 2;
-                bottom = anchor == 'b' ? y0 : anchor == 't' ? y1 - height : (y0 + y1 - height) / 2;
+                bottom = anchor == 'b' || anchor == '\0' ? y0 : anchor == 't' ? y1 - height : (y0 + y1 - height) / 2;
             }
             // Each corner keeps its side, so the order of src carries over to dst.
             for (int i = 0; i < 4; i++)

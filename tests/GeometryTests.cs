@@ -1,7 +1,8 @@
 /*
  * Packer and SpriteGeometry, in process: packing that needs more than one page and leaves out a
  * picture larger than a page, and cutting one picture stored upright, Tk2d-flipped and turned
- * clockwise in a small atlas, which must give the same upright pixels each time.
+ * clockwise in a small atlas, which must give the same upright pixels each time, and a bigger
+ * picture put in place of a frame, growing from the bottom centre unless tagged.
  */
 using Xunit;
 
@@ -70,6 +71,14 @@ namespace Exuvia.Tests
             P2[] uv = new P2[4];
             SpriteGeometry.Uvs(tk2d, 1, 0.1f, 0.2f, 0.3f, 0.4f, uv);
             Assert.Equal(new[] { new P2(0.1f, 0.4f), new P2(0.3f, 0.4f), new P2(0.1f, 0.2f), new P2(0.3f, 0.2f) }, uv);
+            // A 20×40 picture in place of a 16×32 frame standing on y 0 grows from the bottom
+            // centre; tagged @c it is centred both ways.
+            P2[] frame = { new P2(-8, 0), new P2(8, 0), new P2(-8, 32), new P2(8, 32) };
+            P2[] placed = new P2[4];
+            Assert.True(SpriteGeometry.Place(frame, 16, 32, 20, 40, '\0', -1, -1, false, placed, out _));
+            Assert.Equal(new[] { new P2(-10, 0), new P2(10, 0), new P2(-10, 40), new P2(10, 40) }, placed);
+            Assert.True(SpriteGeometry.Place(frame, 16, 32, 20, 40, 'c', -1, -1, false, placed, out _));
+            Assert.Equal(new[] { new P2(-10, -4), new P2(10, -4), new P2(-10, 36), new P2(10, 36) }, placed);
         }
 
         /// <summary>Pixel (x, y) of the atlas gets red a·10+b and full alpha.</summary>
