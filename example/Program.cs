@@ -5,7 +5,7 @@
  * a coloured renderer, a video player, and the UI manager with its pause and main menus), adds
  * Plugin to a game object and loads the first scene. Then it reads commands from standard input,
  * one a line: frames N, scene NAME, key NAME, click LABEL, pause, main, menu up|down|submit|cancel,
- * play CLIP, set SECTION KEY VALUE, show and quit.
+ * play CLIP, crest NAME, set SECTION KEY VALUE, show and quit.
  */
 using System;
 using System.Collections.Generic;
@@ -72,6 +72,7 @@ static class Program
             case "main": ui.UIGoToMainMenu(); Frames(2); break;
             case "menu": Menu(rest); Frames(2); break;
             case "play": Play(rest); break;
+            case "crest": GameManager.instance.playerData.CurrentCrestID = rest; Frames(1); break;
             case "set": plugin.Config[w[1], w[2]].SetSerializedValue(string.Join(" ", w.Skip(3))); Frames(1); break;
             case "show": Show(); break;
             default: Console.WriteLine("unknown command: " + w[0]); break;

@@ -1,7 +1,7 @@
 /*
  * Layer conditions and the skins window's click blocker. In process, each kind of condition is
  * checked against a context that matches it and one that does not; through the example host, a
- * layered pack's scene layer is applied in its scene only, and a click on the game's menu button
+ * layered pack's scene or crest layer is applied only in its scene or with its crest, and a click on the game's menu button
  * under the open skins window does nothing until the window is closed.
  */
 using System.IO;
@@ -31,18 +31,20 @@ namespace Exuvia.Tests
             }
         }
 
-        [Fact]
-        public void SceneLayerIsAppliedInItsSceneOnly()
+        [Theory]
+        [InlineData("{\"scene\":\"Cave\"}", "scene Town", "scene Cave")]
+        [InlineData("{\"crest\":\"Reaper\"}", "crest Hunter", "crest Reaper")]
+        public void LayerIsAppliedOnlyWhileItsConditionHolds(string when, string off, string on)
         {
             string game = Game.NewFolder();
             string sw = Path.Combine(game, "Skins", "Moss", "Stitchwork");
             Game.Png(Path.Combine(sw, "Sprites", "Knight", "atlas0", "idle_0.png"), 16, 32, 0, 0, 255);
             Game.Png(Path.Combine(sw, "Sets", "Dark", "Sprites", "Knight", "atlas0", "idle_0.png"), 16, 32, 255, 0, 0);
-            File.WriteAllText(Path.Combine(sw, "conditions.json"), "{\"sets\":[{\"name\":\"Dark\",\"when\":{\"scene\":\"Cave\"}}]}");
+            File.WriteAllText(Path.Combine(sw, "conditions.json"), "{\"sets\":[{\"name\":\"Dark\",\"when\":" + when + "}]}");
             Game.Config(game, "elratra.exuvia.stitch.txt", "Moss\n");
-            string o = Game.Run(game, "scene Cave", "frames 40", "show", "scene Town", "frames 40", "show");
-            Assert.Contains("frame Knight/idle_0: Exuvia Knight 0 16x32 pixel(0,0)=RGBA(255, 0, 0, 255)", o.Substring(0, o.IndexOf("> scene Town")));
-            Assert.Contains("frame Knight/idle_0: Exuvia Knight 0 16x32 pixel(0,0)=RGBA(0, 0, 255, 255)", Game.After(o, "show"));
+            string o = Game.Run(game, off, "frames 40", "show", on, "frames 40", "show");
+            Assert.Contains("frame Knight/idle_0: Exuvia Knight 0 16x32 pixel(0,0)=RGBA(0, 0, 255, 255)", o.Substring(0, o.IndexOf("> " + on)));
+            Assert.Contains("frame Knight/idle_0: Exuvia Knight 0 16x32 pixel(0,0)=RGBA(255, 0, 0, 255)", Game.After(o, "show"));
         }
 
         [Fact]
