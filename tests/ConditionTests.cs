@@ -1,8 +1,8 @@
 /*
  * Layer conditions and the skins window's click blocker. In process, each kind of condition is
  * checked against a context that matches it and one that does not; through the example host, a
- * layered pack's scene or crest layer is applied only in its scene or with its crest, and a click on the game's menu button
- * under the open skins window does nothing until the window is closed.
+ * layered pack's scene or crest layer is applied only in its scene or with its crest, and a click
+ * on the game's menu button under the open skins window does nothing until the window is closed.
  */
 using System.IO;
 using Newtonsoft.Json.Linq;

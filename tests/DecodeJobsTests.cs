@@ -2,8 +2,8 @@
  * DecodeJobs and Dxt, in process: a PNG job fills its memory bottom row first, on the calling
  * thread when the pool has no threads and on a pool thread otherwise, and refuses a picture of
  * another size, and Shutdown ends the threads; queued jobs run urgent first and DropQueued hands
- * back one owner's jobs; Dxt sizes mip chains and encodes solid blocks that
- * read back as their colour, bottom block row first.
+ * back one owner's jobs; Dxt sizes mip chains and encodes solid blocks that read back as their
+ * colour, bottom block row first.
  */
 using System;
 using System.Collections.Generic;
