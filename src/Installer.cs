@@ -179,11 +179,11 @@ namespace Exuvia
         /// <summary>Clears the failure marks, so the click scan retries every archive.</summary>
         internal static void ForgetFailures()
         {
-            // The Failed flags on listed entries are cleared too, so the next ProcessAll tries
-            // them without a new Scan.
+            // The list is then scanned again, so the next ProcessAll tries every entry with only
+            // what Inspect reads from it now, not an old error or contents list.
             failedStamp.Clear();
             failedWhy.Clear();
-            foreach (ArchiveInfo a in Archives) a.Failed = false;
+            Scan();
         }
 
         /// <summary>Installs every archive still listed, in name order, one at a time. An error in

@@ -77,18 +77,26 @@ namespace Exuvia.Tests
         }
 
         [Fact]
-        public void RarIsRefusedAndABrokenArchiveIsMarkedNotRetried()
+        public void RarIsRefusedAndAFailedArchiveIsRetriedOnlyOnRetry()
         {
             string game = Game.NewFolder();
             File.WriteAllText(Path.Combine(game, "Skins", "pack.rar"), "rar");
             File.WriteAllText(Path.Combine(game, "Skins", "broken.zip"), "not a zip");
-            string output = Game.Run(game, "key Backslash", "frames 3", "click Refresh list", "frames 5", "show");
+            // A plain file named like the pack's folder blocks the install until it is removed.
+            Source("Knight/atlas0.png", Path.Combine(game, "Skins", "Green.zip"));
+            string blocker = Path.Combine(game, "Skins", "Green");
+            File.WriteAllText(blocker, "");
+            Game.Config(game, Plugin.Guid + ".cfg", "[General]\nHotReload = false\n");
+            string output = Game.Run(game, "key Backslash", "frames 3", "click Refresh list", "frames 5", "show",
+                                     (System.Action)(() => File.Delete(blocker)), "click Retry", "frames 5");
             Assert.Contains("pack.rar: this build does not unpack rar and 7z", output);
             Assert.Contains("не установлено: broken.zip", output);
-            string shown = Game.After(output, "click Refresh list");
+            Assert.Contains("не установлено: Green.zip", output);
+            string shown = Game.After(output, "click Refresh list").Split("> click Retry")[0];
             Assert.DoesNotContain("не установлено", shown);
             Assert.Contains("window button: not installed:  broken.zip", shown);
             Assert.True(File.Exists(Path.Combine(game, "Skins", "broken.zip")));
+            Assert.True(File.Exists(Path.Combine(game, "Skins", "Green", "Knight", "atlas0.png")));
         }
     }
 }
