@@ -47,9 +47,9 @@ namespace Exuvia
         /// anchor keeps one edge in place: 't' top, 'b' bottom, 'l' left, 'r' right, each centred
         /// the other way, and 'c' the centre; with none ('\0') the picture grows from the bottom
         /// centre, keeping the bottom edge and centred across. A pivot (pixels from the picture's
-        /// top-left corner) is put on the local origin instead. Returns false with dst untouched when nothing moves or the quad has no
-        /// area; warn then says why for the latter. Positions describe the sprite as shown, so
-        /// flipped changes nothing here.
+        /// top-left corner) is put on the local origin instead. Returns false with dst untouched
+        /// when nothing moves or the quad has no area; warn then says why for the latter. Positions
+        /// describe the sprite as shown, so flipped changes nothing here.
         /// </summary>
         internal static bool Place(P2[] src, int oldW, int oldH, int newW, int newH, char anchor,
             int pivotX, int pivotY, bool flipped, P2[] dst, out string warn)
