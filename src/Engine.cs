@@ -411,8 +411,11 @@ namespace Exuvia
                 double before = sw.Elapsed.TotalMilliseconds;
                 if (!Begin(load))
                 {
-                    // Фоновая расшифровка не работает: всё заказанное читается заново по-старому.
-                    loading.Clear();
+                    // Фоновая расшифровка не работает: всё ещё не начатое читается заново по-старому.
+                    // Started loads stay listed, so Drain still pumps their jobs into Finish.
+                    List<string> unstarted = new List<string>();
+                    foreach (KeyValuePair<string, Loading> item in loading) if (!item.Value.Started) unstarted.Add(item.Key);
+                    foreach (string key in unstarted) loading.Remove(key);
                     toStart.Clear();
                     needApply = true;
                     return;

@@ -134,7 +134,8 @@ namespace Exuvia
             busy--;
             var item = (Item)job.Tag;
             item.Busy = false;
-            if (item.Pixels == null) return;
+            // An item that Forget dropped from the map gets no texture, since nothing would destroy it.
+            if (item.Pixels == null || !items.ContainsValue(item)) return;
 
             // Сделать текстуру из пикселей и сохранить её в кэш на диске.
             try

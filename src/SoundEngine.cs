@@ -70,6 +70,11 @@ namespace Exuvia
         /// path to decide whether the clip is still valid.
         /// </summary>
         static readonly Dictionary<int, string> pathOfOurs = new();
+        /// <summary>
+        /// Source → the vanilla clip BeforePlay replaced on it; a shared clip of ours cannot tell
+        /// which of its vanilla clips a source had.
+        /// </summary>
+        static readonly Dictionary<int, AudioClip> originalOfSource = new();
 
         internal static int WantedCount => wanted.Count;
 
@@ -149,6 +154,8 @@ namespace Exuvia
                 // Уже наш: оставить, если он и сейчас желаемый; иначе вернуть исходный клип игры и искать заново.
                 if (originalOfOurs.TryGetValue(clip.GetInstanceID(), out var original))
                 {
+                    if (originalOfSource.TryGetValue(source.GetInstanceID(), out var mine))
+                        original = mine;
                     // Example: a source holds our clip loaded from a.wav for vanilla "hit". If
                     // wanted["hit"] is still a.wav the clip stays; if it is now b.wav, the vanilla
                     // clip is restored and Find loads b.wav.
@@ -166,7 +173,10 @@ namespace Exuvia
                     return;
                 var ours = Find(clip);
                 if (ours != null)
+                {
+                    originalOfSource[source.GetInstanceID()] = clip;
                     Set(source, ours);
+                }
             }
             catch (Exception) { }
         }

@@ -692,6 +692,7 @@ internal static partial class T2DEngine
         }
 
         if (entry != null && entry.T != null) UnityEngine.Object.Destroy(entry.T);
+        if (entry != null && entry.Pending != null) entry.Dropped = true;
         entry = new Tex { Len = file.Len, Ticks = file.Ticks };
         textures[file.Path] = entry;
 
