@@ -66,7 +66,7 @@ namespace Exuvia
                 // With no configured folder there is nothing to create or describe.
                 if (SkinsDir.Length == 0) return;
                 Directory.CreateDirectory(SkinsDir);
-                string ReadMe = Path.Combine(SkinsDir, "README.txt");
+                string readmePath = Path.Combine(SkinsDir, "README.txt");
                 string ru = "Exuvia: кидай сюда скины для Silksong — zip, rar, 7z или распакованную папку.\r\n"
                     + "Подходят скины формата Customizer и Stitchwork/Patchwork.\r\n"
                     + "Мод сам разберёт их при запуске игры или когда откроешь экран «Скины».\r\n"
@@ -81,10 +81,10 @@ namespace Exuvia
                     + "Unpacked archives are moved to the _installed folder: it is not needed, feel free to clean it.\r\n";
                 string readme = ru + "\r\n" + en;
                 // A null text stands for a missing readme, which is always written.
-                string text = File.Exists(ReadMe) ? File.ReadAllText(ReadMe) : null;
+                string text = File.Exists(readmePath) ? File.ReadAllText(readmePath) : null;
                 // Refresh only the readme this mod wrote itself: a foreign readme is not ours to overwrite.
                 if (text == null || (text != readme && (text.StartsWith("Exuvia:", StringComparison.Ordinal)
-                    || text.StartsWith("Wardrobe:", StringComparison.Ordinal)))) File.WriteAllText(ReadMe, readme);
+                    || text.StartsWith("Wardrobe:", StringComparison.Ordinal)))) File.WriteAllText(readmePath, readme);
             }
             catch (Exception) { }
         }
@@ -280,11 +280,11 @@ namespace Exuvia
             // it.
             string untarError = Untar(archive.Path, dir);
             if (untarError != null) { DeleteTree(tmp); return untarError; }
-            int value = InstallFolder(dir, baseName, installed);
+            int skinCount = InstallFolder(dir, baseName, installed);
             // The unpacked copy is deleted whether or not a skin was found; only the source
             // archive is kept.
             DeleteTree(tmp);
-            if (value == 0)
+            if (skinCount == 0)
                 return Say("в архиве не найден скин (нет папок с atlasN.png, Texture2D или Stitchwork)",
                            "no skin found in the archive (no folders with atlasN.png, Texture2D or Stitchwork)");
             MoveToDone(archive.Path);
@@ -350,7 +350,7 @@ namespace Exuvia
                 // folder name, cleaned.
                 string name = SamePath(pack, root) ? HintName(hint) : CleanName(Path.GetFileName(pack));
                 // Nobody chose this pack: put it back to sleep wherever it comes from.
-                string marker = Path.Combine(pack, "active.txt");
+                string marker = Path.Combine(pack, PackStore.ActiveFile);
                 if (File.Exists(marker)) File.Delete(marker);
                 // Same-named older skins are merged over, file by file, with the new files
                 // winning.
@@ -359,20 +359,20 @@ namespace Exuvia
                 installed.Add(name);
                 n++;
             }
-            foreach (string done in skinRoots)
+            foreach (string skinRoot in skinRoots)
             {
                 try
                 {
-                    string has = Path.Combine(done, PreviewFile);
+                    string previewPath = Path.Combine(skinRoot, PreviewFile);
                     // The cover is copied only for a lone skin, and only if it still exists: when
                     // root itself was the skin, the cover moved along with it.
-                    if (preview != null && skinRoots.Count == 1 && File.Exists(preview) && Directory.Exists(done))
-                        File.Copy(preview, has, true);
+                    if (preview != null && skinRoots.Count == 1 && File.Exists(preview) && Directory.Exists(skinRoot))
+                        File.Copy(preview, previewPath, true);
                 }
                 catch (Exception) { }
                 // Every skin from this folder receives the full dll list of the folder, not just
                 // the dlls under its own subfolder.
-                NoteDlls(done, allDlls);
+                NoteDlls(skinRoot, allDlls);
             }
             return n;
         }
@@ -470,9 +470,9 @@ namespace Exuvia
             {
                 foreach (string child in Directory.GetDirectories(dir))
                 {
-                    bool sheets = Path.GetFileName(child).Equals("Texture2D", StringComparison.OrdinalIgnoreCase);
+                    bool isTexture2D = Path.GetFileName(child).Equals(PackStore.Texture2DFolder, StringComparison.OrdinalIgnoreCase);
                     foreach (string file in Directory.GetFiles(child, "*.png"))
-                        if (sheets || AtlasPng.IsMatch(Path.GetFileName(file))) return true;
+                        if (isTexture2D || AtlasPng.IsMatch(Path.GetFileName(file))) return true;
                 }
             }
             catch (Exception) { }
@@ -671,7 +671,7 @@ namespace Exuvia
                     // For "Hornet/Sheets/atlas0.png" pack is 1: the pack is "Hornet/", the folder
                     // above the sheets folder. For "Texture2D/a.png" pack is 0, the whole archive.
                     if (count >= 2 && AtlasPng.IsMatch(parts[count - 1])) pack = count - 2;
-                    else if (count >= 2 && parts[count - 2].Equals("Texture2D", StringComparison.OrdinalIgnoreCase)
+                    else if (count >= 2 && parts[count - 2].Equals(PackStore.Texture2DFolder, StringComparison.OrdinalIgnoreCase)
                              && parts[count - 1].EndsWith(".png", StringComparison.OrdinalIgnoreCase)) pack = count - 2;
                     if (pack >= 0)
                     {
@@ -746,7 +746,7 @@ namespace Exuvia
                             // An entry equal to the prefix itself has no file part to write.
                             if (rel.Length == 0) continue;
                             // Never carry a sleep marker into the fresh copy: nothing arrives awake.
-                            if (p.Kind == SkinKind.Customizer && rel.Equals("active.txt", StringComparison.OrdinalIgnoreCase)) continue;
+                            if (p.Kind == SkinKind.Customizer && rel.Equals(PackStore.ActiveFile, StringComparison.OrdinalIgnoreCase)) continue;
                             string rootFull = Path.GetFullPath(p.Target);
                             string full = Path.GetFullPath(Path.Combine(rootFull, rel.Replace('/', Path.DirectorySeparatorChar)));
                             // An entry whose path climbs out of the pack's target, for example

@@ -1181,7 +1181,7 @@ namespace Exuvia
             string text = "";
             try
             {
-                string manifest = Path.Combine(home, "exuvia-extra.txt");
+                string manifest = Path.Combine(home, Installer.ExtraFile);
                 if (File.Exists(manifest))
                 {
                     string all = string.Join(", ", File.ReadAllLines(manifest)).Trim();

@@ -23,7 +23,7 @@ namespace Exuvia
     {
         private const int Size = 320; // размер уменьшенной обложки
 
-        private static readonly string[] OwnNames = { "preview.png", "icon.png", "cover.png", "thumbnail.png" };
+        private static readonly string[] OwnNames = { Installer.PreviewFile, "icon.png", "cover.png", "thumbnail.png" };
 
         /// <summary>
         /// One entry per folder, created on the first Get and kept even when no preview could be

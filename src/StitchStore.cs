@@ -670,8 +670,8 @@ namespace Exuvia
             {
                 if (!p.Enabled) continue;
                 ctx.Named = p.Named;
-                List<StitchLayer> signature;
-                sb.Append(p.Name).Append(':').Append(p.ActiveSignature(ctx, out signature)).Append(';');
+                List<StitchLayer> active;
+                sb.Append(p.Name).Append(':').Append(p.ActiveSignature(ctx, out active)).Append(';');
             }
             return sb.ToString();
         }
@@ -688,9 +688,9 @@ namespace Exuvia
             {
                 if (!p.Enabled) continue;
                 ctx.Named = p.Named;
-                List<StitchLayer> signature;
-                p.ActiveSignature(ctx, out signature);
-                Dictionary<string, SpriteFile> eff = p.Effective(signature);
+                List<StitchLayer> active;
+                p.ActiveSignature(ctx, out active);
+                Dictionary<string, SpriteFile> eff = p.Effective(active);
                 foreach (KeyValuePair<string, SpriteFile> kv in eff)
                 {
                     SpriteFile f = kv.Value;
@@ -721,7 +721,7 @@ namespace Exuvia
 
         /// <summary>
         /// Later layers overwrite earlier ones, so a clip comes from the latest pack in Packs
-        /// order, and within it from the first layer of its signature.
+        /// order, and within it from its first active layer.
         /// </summary>
         internal static Dictionary<string, string> BuildWantedSounds(CondCtx ctx)
         {
@@ -738,12 +738,12 @@ namespace Exuvia
         /// </summary>
         internal static SceneColors BuildSceneColors(CondCtx ctx, string scene)
         {
-            SceneColors reader = new SceneColors();
-            if (string.IsNullOrEmpty(scene)) return reader;
+            SceneColors colors = new SceneColors();
+            if (string.IsNullOrEmpty(scene)) return colors;
             foreach (StitchLayer layer in ActiveLayersBottomUp(ctx))
                 foreach (string recolor in new[] { "Recolor", "Recolour" })
-                    StitchRecolor.LoadFile(Path.Combine(Path.Combine(layer.Dir, recolor), scene + ".txt"), reader);
-            return reader;
+                    StitchRecolor.LoadFile(Path.Combine(Path.Combine(layer.Dir, recolor), scene + ".txt"), colors);
+            return colors;
         }
 
         /// <summary>
@@ -761,8 +761,8 @@ namespace Exuvia
         }
 
         /// <summary>
-        /// Goes through enabled packs in Packs order and adds each pack's active signature
-        /// reversed, so a signature's first layer comes last for that pack.
+        /// Goes through enabled packs in Packs order and adds each pack's active layers
+        /// reversed, so a pack's first active layer comes last for that pack.
         /// </summary>
         internal static List<StitchLayer> ActiveLayersBottomUp(CondCtx ctx)
         {
@@ -771,9 +771,9 @@ namespace Exuvia
             {
                 if (!p.Enabled) continue;
                 ctx.Named = p.Named;
-                List<StitchLayer> signature;
-                p.ActiveSignature(ctx, out signature);
-                for (int i = signature.Count - 1; i >= 0; i--) bottomUp.Add(signature[i]);
+                List<StitchLayer> active;
+                p.ActiveSignature(ctx, out active);
+                for (int i = active.Count - 1; i >= 0; i--) bottomUp.Add(active[i]);
             }
             return bottomUp;
         }
