@@ -755,12 +755,12 @@ namespace Exuvia
                 tk2dSpriteCollectionData data = all[i];
                 if (data == null) continue;
                 string collection = data.name;
-                Material[] opaque = data.materials;
-                Process(opaque, collection, ctx);
+                Material[] shared = data.materials;
+                Process(shared, collection, ctx);
                 Material[] own = data.materialInsts;
                 // materialInsts is walked separately only when it is a different array, because
                 // the same reference would be walked twice.
-                if (own != null && own != opaque) Process(own, collection, ctx);
+                if (own != null && own != shared) Process(own, collection, ctx);
             }
         }
 
@@ -795,10 +795,10 @@ namespace Exuvia
                 }
                 // The game texture serves as the template: Dress copies its filter, wrap and aniso
                 // settings, and StartLoad reads its mip count.
-                Texture orig2 = hasRec ? rec.Original : m.mainTexture;
+                Texture template = hasRec ? rec.Original : m.mainTexture;
 
                 bool later;
-                Texture2D replacement = GetTexture(path, orig, orig2, ctx, out later);
+                Texture2D replacement = GetTexture(path, orig, template, ctx, out later);
                 // When later comes from the frame budget, no load exists and no waiter is added;
                 // only ctx.Pending brings the material back on a later pass.
                 if (later)
@@ -832,7 +832,7 @@ namespace Exuvia
 
             // Returns false without assigning when the texture is already set, so repeated passes
             // do not count it as applied.
-            if (material.mainTexture == (Texture)tex) return false;
+            if (material.mainTexture == tex) return false;
             material.mainTexture = tex;
             return true;
         }

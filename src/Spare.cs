@@ -30,7 +30,7 @@ namespace Exuvia
             // 1073741824 bytes.
             long cap = (long)Math.Max(0, BudgetMb) << 20;
             Engine.RefreshIdle();
-            int a = 0, b = 0, c = 0;
+            int atlases = 0, pictures = 0, sheetSets = 0;
             // The 100000 cap bounds the loop even if eviction never brings the total under the
             // budget.
             for (int i = 0; i < 100000; i++)
@@ -40,14 +40,14 @@ namespace Exuvia
                 long ea = Engine.OldestSpare, et = T2D.OldestSpare, es = SpriteEngine.OldestSpare;
                 // long.MaxValue means that engine holds no spare entries. Ties go to Engine, then
                 // T2D, and a failed eviction ends the loop instead of retrying.
-                if (ea != long.MaxValue && ea <= et && ea <= es) { if (!Engine.EvictOldestSpare()) break; a++; }
-                else if (et != long.MaxValue && et <= es) { if (!T2D.EvictOldestSpare()) break; b++; }
-                else if (es != long.MaxValue) { if (!SpriteEngine.EvictOldestSpare()) break; c++; }
+                if (ea != long.MaxValue && ea <= et && ea <= es) { if (!Engine.EvictOldestSpare()) break; atlases++; }
+                else if (et != long.MaxValue && et <= es) { if (!T2D.EvictOldestSpare()) break; pictures++; }
+                else if (es != long.MaxValue) { if (!SpriteEngine.EvictOldestSpare()) break; sheetSets++; }
                 else break;
             }
-            if (a + b + c > 0)
-                Plugin.Log.LogInfo("Exuvia: запас недавних скинов превысил " + BudgetMb + " МБ — убрано давно не нужное: атласов " + a +
-                                   ", картинок меню и интерфейса " + b + ", наборов листов спрайтов " + c +
+            if (atlases + pictures + sheetSets > 0)
+                Plugin.Log.LogInfo("Exuvia: запас недавних скинов превысил " + BudgetMb + " МБ — убрано давно не нужное: атласов " + atlases +
+                                   ", картинок меню и интерфейса " + pictures + ", наборов листов спрайтов " + sheetSets +
                                    "; осталось про запас " + TotalMb + " МБ.");
         }
     }

@@ -128,9 +128,9 @@ namespace Exuvia
             uvs = def.uvs;
             flipped = def.flipped;
             material = def.material != null ? def.material : def.materialInst;
-            foreach (Applied applied in applied.Values)
+            foreach (Applied record in applied.Values)
             {
-                foreach (DefRec rec in applied.Recs)
+                foreach (DefRec rec in record.Recs)
                 {
                     if (rec.Def != def)
                     {
@@ -280,7 +280,7 @@ namespace Exuvia
                     Vector3[] p = new Vector3[4];
                     for (int i = 0; i < 4; i++)
                     {
-                        p[i] = new Vector3((float)destPts[i].X, (float)destPts[i].Y, def.positions[i].z);
+                        p[i] = new Vector3(destPts[i].X, destPts[i].Y, def.positions[i].z);
                     }
                     def.positions = p;
                     resized++;
@@ -1091,7 +1091,7 @@ namespace Exuvia
                         throw new InvalidOperationException("память листа меньше ожидаемой");
                     }
                     PageJob tag = new PageJob();
-                    tag.B = build;
+                    tag.Build = build;
                     tag.Page = p;
                     tag.W = page.W;
                     tag.H = page.H;
@@ -1146,7 +1146,7 @@ namespace Exuvia
         private static unsafe void PageWork(DecodeJob job)
         {
             PageJob tag = (PageJob)job.Tag;
-            Build build = tag.B;
+            Build build = tag.Build;
             // Runs on a background thread, so it touches only raw memory and Slot fields, never
             // Unity objects.
             byte* dest = (byte*)tag.Ptr;
@@ -1164,9 +1164,9 @@ namespace Exuvia
                 Slot slot = tag.Slots[i];
                 try
                 {
-                    int issue;
-                    byte[] raw = Png.ReadFile(slot.File.Path, out issue);
-                    PngHead head = Png.Parse(raw, issue);
+                    int len;
+                    byte[] raw = Png.ReadFile(slot.File.Path, out len);
+                    PngHead head = Png.Parse(raw, len);
                     // Writing happens only for a parsed, supported image of exactly the slot size
                     // that lies fully inside the page. Anything else stays not Done for
                     // FinishBuild.
@@ -1196,7 +1196,7 @@ namespace Exuvia
         private static void PageDone(DecodeJob job)
         {
             PageJob tag = (PageJob)job.Tag;
-            Build build = tag.B;
+            Build build = tag.Build;
             // Both job counts are lowered before the cancel check, so cancelled builds can still
             // reach JobsOut = 0 for Cleanup.
             build.JobsOut--;
@@ -1464,7 +1464,7 @@ namespace Exuvia
         /// <summary>Фоновая задача сборки — одна на лист.</summary>
         private sealed class PageJob
         {
-            internal Build B;
+            internal Build Build;
             internal int Page;
             internal int W;
             internal int H;
