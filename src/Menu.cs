@@ -1345,7 +1345,7 @@ namespace Exuvia
             {
                 return L.T("Загружаю спрайты ", "Loading sprites ") + SpriteEngine.DoneSprites + "/" + SpriteEngine.TotalSprites + "…";
             }
-            return Engine.Pending ? L.T("Загружаю текстуры…", "Loading textures…") : (string)null;
+            return Engine.Pending ? L.T("Загружаю текстуры…", "Loading textures…") : null;
         }
     }
 }

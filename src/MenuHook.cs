@@ -130,7 +130,7 @@ namespace Exuvia
             UIManager ui = Ui();
             if (ui == null) { return; }
 
-            // кнопка могла исчезнуть (сменили сцену) I тогда добавляем заново
+            // кнопка могла исчезнуть (сменили сцену) и тогда добавляем заново
             if (!ReferenceEquals(pauseButton, null) && pauseButton == null)
             {
                 // The stale key still matches by reference, so removing it here drops the
@@ -234,9 +234,9 @@ namespace Exuvia
 
             // entries, Entry and selectable are read by name, so any of them being absent ends the
             // attempt with a log line instead of an exception.
-            FieldInfo entriesField = typeof(MenuButtonList).GetField("entries", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+            FieldInfo entriesField = typeof(MenuButtonList).GetField("entries", Priv);
             Type entryType = typeof(MenuButtonList).GetNestedType("Entry", BindingFlags.NonPublic | BindingFlags.Public);
-            FieldInfo selField = entryType != null ? entryType.GetField("selectable", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public) : null;
+            FieldInfo selField = entryType != null ? entryType.GetField("selectable", Priv) : null;
             Array entries = entriesField != null ? entriesField.GetValue(list) as Array : null;
             if (entries == null || selField == null || entries.Length == 0)
             {
@@ -293,7 +293,7 @@ namespace Exuvia
 
             // Marks the list for a rebuild and, if it is showing, rebuilds it now so the new entry
             // is used without waiting.
-            FieldInfo dirty = typeof(MenuButtonList).GetField("isDirty", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+            FieldInfo dirty = typeof(MenuButtonList).GetField("isDirty", Priv);
             if (dirty != null) { dirty.SetValue(list, true); }
             try { if (list.gameObject.activeInHierarchy)    { list.SetupActive(); } }
             catch (Exception e) { Plugin.Log.LogWarning("Exuvia: меню паузы не пересобралось сразу: " + e.Message); }
@@ -316,10 +316,10 @@ namespace Exuvia
                 if (source == null) { return; }
 
                 // Each extra field is copied only if Entry declares it.
-                FieldInfo also = entryType.GetField("alsoAffectParent", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+                FieldInfo also = entryType.GetField("alsoAffectParent", Priv);
                 if (also != null) { also.SetValue(entry, also.GetValue(source)); }
 
-                FieldInfo groupField = entryType.GetField("group", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+                FieldInfo groupField = entryType.GetField("group", Priv);
                 if (groupField != null && groupField.GetValue(source) as CanvasGroup != null)
                 {
                     // The search goes from the clone upward, and IsChildOf limits it to the clone
@@ -386,16 +386,16 @@ namespace Exuvia
             if (pausePatched) { return; }
             pausePatched = true;
             Harmony harmony = new Harmony("elratra.exuvia.menu");
-            playSubmitSound = typeof(MenuSelectable).GetMethod("PlaySubmitSound", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+            playSubmitSound = typeof(MenuSelectable).GetMethod("PlaySubmitSound", Priv);
             // DeclaredOnly limits the lookup to methods PauseMenuButton itself declares; an
             // inherited OnSubmit is not patched and TryPatch logs it.
-            TryPatch(harmony, typeof(PauseMenuButton).GetMethod("OnSubmit", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly),
+            TryPatch(harmony, typeof(PauseMenuButton).GetMethod("OnSubmit", Priv | BindingFlags.DeclaredOnly),
                 typeof(MenuHook).GetMethod("PauseSubmit", BindingFlags.Static | BindingFlags.NonPublic), "нажатие");
-            TryPatch(harmony, typeof(PauseMenuButton).GetMethod("OnCancel", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly),
+            TryPatch(harmony, typeof(PauseMenuButton).GetMethod("OnCancel", Priv | BindingFlags.DeclaredOnly),
                 typeof(MenuHook).GetMethod("PauseCancel", BindingFlags.Static | BindingFlags.NonPublic), "отмена");
             // OnMove is patched on the base Selectable, so AnyMove runs for every selectable in
             // the game.
-            TryPatch(harmony, typeof(Selectable).GetMethod("OnMove", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly),
+            TryPatch(harmony, typeof(Selectable).GetMethod("OnMove", Priv | BindingFlags.DeclaredOnly),
                 typeof(MenuHook).GetMethod("AnyMove", BindingFlags.Static | BindingFlags.NonPublic), "стрелки");
         }
 
@@ -488,7 +488,7 @@ namespace Exuvia
             }
             // Lays out in a 1080-pixel-high space: at 3840x2160 scale is 2, the virtual width is
             // 1920, and the button's left edge is (1920 - 170) / 2 = 875, centred at any size.
-            float scale = Screen.height / 1080f;
+            float scale = Screen.height / Menu.RefHeight;
             Matrix4x4 saved = GUI.matrix;
             GUI.matrix = Matrix4x4.Scale(new Vector3(scale, scale, 1f));
             // GUI.Button returns true on the frame it is clicked; the matrix is restored
@@ -515,7 +515,7 @@ namespace Exuvia
             // The button currently above quit is used as prev for the spacing; without one the
             // donor is used.
             Selectable above = options.quitButton.navigation.selectOnUp;
-            MenuButton made = CloneBefore(donor, options.quitButton, above != null ? above : (Selectable)donor) as MenuButton;
+            MenuButton made = CloneBefore(donor, options.quitButton, above != null ? above : donor) as MenuButton;
             if (made == null) { return null; }
 
             Plugin.Log.LogInfo("Exuvia: в главное меню добавлена кнопка «" + Label() + "» (над кнопкой выхода).");
@@ -533,7 +533,7 @@ namespace Exuvia
             MenuButton quit = options.quitButton;
             Navigation qn = quit.navigation;
             // Already linked, so nothing is rewritten; this keeps the per-tick call cheap.
-            if (qn.selectOnUp == (Selectable)mainButton) { return; }
+            if (qn.selectOnUp == mainButton) { return; }
             Selectable above = qn.selectOnUp;
 
             // Navigation is a struct: each change goes into a copy that is written back, otherwise
@@ -545,7 +545,7 @@ namespace Exuvia
             mainButton.navigation = mn;
             // Example: with Options above Quit, Options goes down to Skins, Skins goes up to
             // Options and down to Quit, and Quit goes up to Skins.
-            if (above != null && above != (Selectable)mainButton)
+            if (above != null && above != mainButton)
             {
                 Navigation an = above.navigation;
                 an.selectOnDown = mainButton;
@@ -615,15 +615,14 @@ namespace Exuvia
                 // calls.
                 asMenu.buttonType = MenuButton.MenuButtonType.Proceed;
             }
-            else if (made is PauseMenuButton pauseOne)
+            else if (made is PauseMenuButton asPause)
             {
                 // Registration makes PauseSubmit handle this button instead of the game's
                 // OnSubmit.
-                pauseOne.pauseButtonType = UnknownType;
-                Selectable self = pauseOne;
-                Register(pauseOne, new RowActions
+                asPause.pauseButtonType = UnknownType;
+                Register(asPause, new RowActions
                 {
-                    Submit = () => { if (open != null) { open(self); } },
+                    Submit = () => { if (open != null) { open(asPause); } },
                     DeselectOnSubmit = true,
                 });
             }

@@ -81,7 +81,7 @@ internal static partial class T2DEngine
         /// becomes true once the watched component is gone.
         /// </summary>
         internal bool Dead => Sr == null && Img == null;
-        internal Sprite Current => Sr != null ? Sr.sprite : (Img != null ? (Sprite)Img.sprite : null);
+        internal Sprite Current => Sr != null ? Sr.sprite : (Img != null ? Img.sprite : null);
 
         internal void Set(Sprite s)
         {
@@ -592,7 +592,7 @@ internal static partial class T2DEngine
 
         var ourTex = GetTexture(file, tex, out later);
         if (ourTex == null)
-            return later ? (Rep)null : NoRepTouched;
+            return later ? null : NoRepTouched;
 
         try
         {
@@ -1222,22 +1222,22 @@ internal static partial class T2DEngine
     /// </summary>
     internal static void Woke(SpriteRenderer renderer, Image img)
     {
-        if ((UnityEngine.Object)renderer == (UnityEngine.Object)null && (UnityEngine.Object)img == (UnityEngine.Object)null)
+        if (renderer == null && img == null)
             return;
-        Holder h = Find((UnityEngine.Object)renderer != (UnityEngine.Object)null ? renderer.GetInstanceID() : img.GetInstanceID());
+        Holder h = Find(renderer != null ? renderer.GetInstanceID() : img.GetInstanceID());
         if (h != null)
             h.Asleep = false;
         if (busy)
             return;
         long ticks = Stopwatch.GetTimestamp();
-        if ((UnityEngine.Object)renderer != (UnityEngine.Object)null)
+        if (renderer != null)
         {
             Noted(renderer.GetInstanceID());
             if (wanted.Count > 0)
                 try { Handle(renderer, null, renderer.sprite); }
                 catch (Exception) { }
         }
-        else if ((UnityEngine.Object)img != (UnityEngine.Object)null)
+        else if (img != null)
         {
             Noted(img.GetInstanceID());
             if (wanted.Count > 0)
