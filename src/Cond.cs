@@ -7,39 +7,39 @@
  */
 using System;
 using System.Collections.Generic;
-using Nl = Newtonsoft.Json.Linq;
+using Newtonsoft.Json.Linq;
 
 namespace Exuvia
 {
     internal static class Cond
     {
         // null — «без условия» (const true)
-        internal static CondNode Parse(Nl::JToken token)
+        internal static CondNode Parse(JToken token)
         {
             if (token == null) return new CondConst(true);
 
             switch (token.Type)
             {
-                case Nl::JTokenType.String:
+                case JTokenType.String:
                     // The string is kept only as a name; nothing here checks that the name exists.
                     return new CondNamed { Name = (string)token };
-                case Nl::JTokenType.Boolean:
+                case JTokenType.Boolean:
                     return new CondConst((bool)token);
-                case Nl::JTokenType.Array:
+                case JTokenType.Array:
                 {
                     // An array means every element must hold: ["a", {"scene":"X"}] gives a CondAll
                     // of a named node and a scene leaf.
                     var all = new CondAll();
-                    foreach (Nl::JToken it in (Nl::JArray)token)
+                    foreach (JToken it in (JArray)token)
                     {
                         all.Items.Add(Parse(it));
                     }
                     return all;
                 }
-                case Nl::JTokenType.Object:
+                case JTokenType.Object:
                 {
                     var all = new CondAll();
-                    foreach (Nl::JProperty p in ((Nl::JObject)token).Properties())
+                    foreach (JProperty p in ((JObject)token).Properties())
                     {
                         all.Items.Add(ParseProperty(p));
                     }
@@ -54,10 +54,10 @@ namespace Exuvia
             return new CondUnknown { What = "условие вида " + token.Type };
         }
 
-        private static CondNode ParseProperty(Nl::JProperty prop)
+        private static CondNode ParseProperty(JProperty prop)
         {
             string key = prop.Name;
-            Nl::JToken v = prop.Value;
+            JToken v = prop.Value;
 
             // Keys are matched lower-cased, so "AND" and "SceneContains" both work, while messages
             // keep the key as it was written.
@@ -94,11 +94,11 @@ namespace Exuvia
         /// A single value is accepted as a one-item list, so {"any":"a"} gives a CondAny with one
         /// named item.
         /// </summary>
-        private static void AddItems(List<CondNode> list, Nl::JToken token)
+        private static void AddItems(List<CondNode> list, JToken token)
         {
-            if (token is Nl::JArray)
+            if (token is JArray)
             {
-                foreach (Nl::JToken it in (Nl::JArray)token)
+                foreach (JToken it in (JArray)token)
                 {
                     list.Add(Parse(it));
                 }
@@ -114,18 +114,18 @@ namespace Exuvia
         /// are A and B. One non-string element turns the whole leaf into a CondUnknown instead of
         /// being dropped.
         /// </summary>
-        private static CondNode Leaf(CondKind kind, Nl::JToken token, string key)
+        private static CondNode Leaf(CondKind kind, JToken token, string key)
         {
             var l = new CondLeaf { Kind = kind };
-            if (token.Type == Nl::JTokenType.String)
+            if (token.Type == JTokenType.String)
             {
                 l.Values.Add((string)token);
             }
-            else if (token is Nl::JArray)
+            else if (token is JArray)
             {
-                foreach (Nl::JToken it in (Nl::JArray)token)
+                foreach (JToken it in (JArray)token)
                 {
-                    if (it.Type != Nl::JTokenType.String) return new CondUnknown
+                    if (it.Type != JTokenType.String) return new CondUnknown
                     {
                         What = "условие «" + key + "» со сложным значением"
                     };

@@ -330,11 +330,11 @@ namespace Exuvia
             }
             // The remainder is total startup time minus the three timed parts. For example, 900 ms
             // with parts 100, 300 and 200 leaves 300.
-            long t2 = at.ElapsedMilliseconds;
-            Log.LogInfo("Exuvia: запуск мода занял " + t2 + " мс (папка Skins "
+            long tTotal = at.ElapsedMilliseconds;
+            Log.LogInfo("Exuvia: запуск мода занял " + tTotal + " мс (папка Skins "
                         + tFolder + ", скины Customizer " + tCustomizer
                         + ", скины Stitchwork " + tStitch + ", остальное "
-                        + (t2 - tFolder - tCustomizer - tStitch) + "); картинок открыто ради размера: "
+                        + (tTotal - tFolder - tCustomizer - tStitch) + "); картинок открыто ради размера: "
                         + PngSizes.HeaderReads + ", отдельных запросов к диску про файл: "
                         + FileLister.SingleStats);
             // Logged after ApplyKeepRecent, so Spare.BudgetMb already holds the resolved size,

@@ -118,14 +118,14 @@ namespace Exuvia
                     return m;
                 }
 
-                var keep = (int)len;
+                var chunkLen = (int)len;
                 int c0 = f[pos + 4], c1 = f[pos + 5], c2 = f[pos + 6], c3 = f[pos + 7];
 
                 if (c0 == 'I' && c1 == 'H' && c2 == 'D' && c3 == 'R')
                 {
                     // The IHDR body holds width, height, bit depth, colour type, compression,
                     // filter method and interlace, 13 bytes in all.
-                    if (keep < 13)
+                    if (chunkLen < 13)
                     {
                         m.Problem = "испорчен заголовок";
                         return m;
@@ -153,7 +153,7 @@ namespace Exuvia
                 {
                     // Only offsets into the file array are kept, in file order; empty IDAT chunks
                     // are dropped.
-                    if (keep > 0) { m.IdatAt.Add(data); m.IdatLen.Add(keep); }
+                    if (chunkLen > 0) { m.IdatAt.Add(data); m.IdatLen.Add(chunkLen); }
                 }
                 else if (c0 == 't' && c1 == 'R' && c2 == 'N' && c3 == 'S') // прозрачность
                 {
@@ -167,7 +167,7 @@ namespace Exuvia
                 }
 
                 // После тела куска идут 4 байта CRC.
-                long next = data + (long)keep + 4;
+                long next = data + (long)chunkLen + 4;
                 // The CRC is stepped over without being checked; if the file ends inside it, the
                 // chunk just read still counts and parsing stops.
                 if (next > f.Length) break;

@@ -78,14 +78,14 @@ namespace Exuvia
         private static void Start(Item item, string dir, bool stitch)
         {
             // 1) Своя картинка из папки скина (для сшитых — сначала из родительской папки).
-            var stash = new List<string>();
+            var places = new List<string>();
             // Trailing separators are trimmed so GetDirectoryName yields the parent, not the
             // folder itself; for example, "Skins/A/" gives "Skins".
-            if (stitch) stash.Add(Path.GetDirectoryName(dir.TrimEnd('\\', '/'))); // родитель кучи выкладок — общая для них
-            stash.Add(dir);
+            if (stitch) places.Add(Path.GetDirectoryName(dir.TrimEnd('\\', '/'))); // родитель кучи выкладок — общая для них
+            places.Add(dir);
             // Within each folder, names are tried in OwnNames order, and the first file that
             // exists and loads wins.
-            foreach (var place in stash)
+            foreach (var place in places)
                 foreach (var name in OwnNames)
                 {
                     var path = Path.Combine(place, name);

@@ -1219,14 +1219,14 @@ namespace Exuvia
             try
             {
                 FieldInfo f = typeof(UIManager).GetField("subtitleFSM", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-                object g = f != null ? f.GetValue(ui) : null;
+                object fsm = f != null ? f.GetValue(ui) : null;
                 // The as-cast uses Unity's null check, so a destroyed subtitle object is skipped.
-                if (g as UnityEngine.Object != null)
+                if (fsm as UnityEngine.Object != null)
                 {
-                    MethodInfo se = g.GetType().GetMethod("SendEvent", new Type[] { typeof(string) });
+                    MethodInfo se = fsm.GetType().GetMethod("SendEvent", new Type[] { typeof(string) });
                     // The subtitle gets a "FADE IN" or "FADE OUT" event through a single-string
                     // SendEvent; any failure here is ignored.
-                    if (se != null) se.Invoke(g, new object[] { show ? "FADE IN" : "FADE OUT" });
+                    if (se != null) se.Invoke(fsm, new object[] { show ? "FADE IN" : "FADE OUT" });
                 }
             }
             catch (Exception) { }

@@ -126,14 +126,14 @@ namespace Exuvia
                 var play = typeof(AudioSource).GetMethod("PlayHelper", BindingFlags.Static | BindingFlags.Public
                                                           | BindingFlags.NonPublic, null,
                     new[] { typeof(AudioSource), typeof(ulong) }, null);
-                var play2 = typeof(AudioSource).GetMethod("PlayOneShotHelper", BindingFlags.Static | BindingFlags.Public
+                var playOneShot = typeof(AudioSource).GetMethod("PlayOneShotHelper", BindingFlags.Static | BindingFlags.Public
                                                            | BindingFlags.NonPublic, null,
                     new[] { typeof(AudioSource), typeof(AudioClip), typeof(float) }, null);
                 if (play != null)
                     harmony.Patch(play, prefix: new HarmonyMethod(typeof(SoundEngine), nameof(BeforePlay)));
-                if (play2 != null)
-                    harmony.Patch(play2, prefix: new HarmonyMethod(typeof(SoundEngine), nameof(BeforeOneShot)));
-                if (play == null || play2 == null)
+                if (playOneShot != null)
+                    harmony.Patch(playOneShot, prefix: new HarmonyMethod(typeof(SoundEngine), nameof(BeforeOneShot)));
+                if (play == null || playOneShot == null)
                     Plugin.Log.LogWarning("Exuvia: звуки: не найдены методы проигрывания Unity, часть звуков не подменится.");
             }
             catch (Exception ex)
@@ -154,8 +154,8 @@ namespace Exuvia
                 // Уже наш: оставить, если он и сейчас желаемый; иначе вернуть исходный клип игры и искать заново.
                 if (originalOfOurs.TryGetValue(clip.GetInstanceID(), out var original))
                 {
-                    if (originalOfSource.TryGetValue(source.GetInstanceID(), out var mine))
-                        original = mine;
+                    if (originalOfSource.TryGetValue(source.GetInstanceID(), out var sourceOriginal))
+                        original = sourceOriginal;
                     // Example: a source holds our clip loaded from a.wav for vanilla "hit". If
                     // wanted["hit"] is still a.wav the clip stays; if it is now b.wav, the vanilla
                     // clip is restored and Find loads b.wav.
