@@ -218,7 +218,7 @@ static class T2D
             // The map's value type is taken from the second generic argument and built as (bytes,
             // width, height). SwapPrefix later reads these fields as Item2 and Item3.
             var mapType = mapField.FieldType;
-            var pair = mapType.GetGenericArguments()[1];
+            var valueType = mapType.GetGenericArguments()[1];
             var map = (System.Collections.IDictionary)Activator.CreateInstance(mapType, StringComparer.OrdinalIgnoreCase);
             var paths = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             var recs = new Dictionary<string, FileRec>(StringComparer.OrdinalIgnoreCase);
@@ -230,7 +230,7 @@ static class T2D
                 // Each entry gets an empty byte array with the real size, so the map is ready
                 // without reading any pixels. SwapPrefix fills in the bytes just before a swap
                 // needs them.
-                map[r.Key] = Activator.CreateInstance(pair, NoBytes, size[0], size[1]);
+                map[r.Key] = Activator.CreateInstance(valueType, NoBytes, size[0], size[1]);
                 paths[r.Key] = r.Value.Path;
             }
             mapField.SetValue(__instance, map);
@@ -776,7 +776,7 @@ static class T2D
                 fixed (byte* p = pixels)
                     j.Problem = Png.Decode(data, head, p, (long)pixels.Length);
                 if (j.Problem != null) return;
-                j.Problem = Dxt.Encode(pixels, w, h, levels, bc3, (byte*)(void*)j.Dst, j.DstLen);
+                j.Problem = Dxt.Encode(pixels, w, h, levels, bc3, (byte*)j.Dst, j.DstLen);
             };
             // The first job of a batch starts the clock and zeroes the counters; Tick reports them
             // when the batch settles.

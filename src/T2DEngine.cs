@@ -214,11 +214,11 @@ internal static partial class T2DEngine
     /// living holders after each scene load.
     /// </summary>
     private static readonly HashSet<int> listening = new HashSet<int>();
+    private static int sets;
     /// <summary>
     /// finalSprite carries the id of the sprite left on the object out of Handle, so Check and the
     /// hot holder record the same value.
     /// </summary>
-    private static int sets;
     private static int finalSprite;
     private static int coldPass;
 
